@@ -48,7 +48,7 @@ namespace WinMorph.Shell
         public const string Trash = "::trash";
 
         public static void Open(string folder = null) => Open2(folder, false);
-        public static void OpenNew(string folder) => Open2(folder, true);
+        public static void OpenNew(string folder = null) => Open2(folder, true);
         public static void OpenTrash() => Open(Trash);
 
         readonly List<string> back = new List<string>(), fwd = new List<string>();

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WinMorph.Resources;
 
 namespace WinMorph.Shell
 {
@@ -53,16 +52,16 @@ namespace WinMorph.Shell
 
         public static Border Click(UIElement child, Action onClick, Color hover,
                                    Brush normal = null, CornerRadius? radius = null,
-                                   Thickness? pad = null, Action onRight = null)
+                                   Thickness? padding = null, Action rightClick = null)
         {
             var b = new Border { Child = child, Background = normal ?? Brushes.Transparent,
-                                 CornerRadius = radius ?? new CornerRadius(0), Padding = pad ?? new Thickness(0),
+                                 CornerRadius = radius ?? new CornerRadius(0), Padding = padding ?? new Thickness(0),
                                  Cursor = Cursors.Hand };
             var hoverBrush = B(hover);
             b.MouseEnter += (s, e) => { b.Tag = b.Background; b.Background = hoverBrush; };
             b.MouseLeave += (s, e) => { if (b.Tag is Brush n) b.Background = n; };
             b.MouseLeftButtonUp += (s, e) => { e.Handled = true; onClick?.Invoke(); };
-            if (onRight != null) b.MouseRightButtonUp += (s, e) => { e.Handled = true; onRight(); };
+            if (rightClick != null) b.MouseRightButtonUp += (s, e) => { e.Handled = true; rightClick(); };
             return b;
         }
 

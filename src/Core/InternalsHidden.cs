@@ -9,16 +9,15 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using DWORD = System.UInt32;
 using static WinMorph.Core.Tools;
-using static WinMorph.Core.Logic;
 using static WinMorph.Core.CoreMath;
 using static WinMorph.Core.Native;
 using static WinMorph.Core.NativeThemes;
-using static WinMorph.Core.Catalog;
 namespace WinMorph.Core
 {
     // ==== restorer ====
     internal static class Reg
     {
+        public const string Cu = "HKCU";
         public static RegistryKey Root(string fullPath, out string sub)
         {
             int i = fullPath.IndexOf('\\');

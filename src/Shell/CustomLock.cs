@@ -73,14 +73,14 @@ namespace WinMorph.Shell
         public static event Action Closed;
         public static void ForceClose() { if (active) Close(); }
 
-        public static void Show()
+        public static void Show(string presetId = null)
         {
             if (active) return; // niemals zweimal
-            try { ShowCore(); }
+            try { ShowCore(presetId); }
             catch (Exception ex) { Log(ex); RealLock(); } // wenn das Bild nicht geht, aber die Sperre
         }
 
-        static void ShowCore()
+        static void ShowCore(string presetId)
         {
             active = true;
             fails = 0;
@@ -88,7 +88,7 @@ namespace WinMorph.Shell
             helloBusy = false;
             verifying = false;
             shownAt = DateTime.Now;
-            var preset = Presets.Find(Reg.Get("HKCU\\Software\\WinMorph", "LastPreset") as string ?? "") ?? Presets.All[0];
+            var preset = Presets.Find(presetId ?? Reg.Get("HKCU\\Software\\WinMorph", "LastPreset") as string ?? "") ?? Presets.All[0];
             theme = ShellThemes.ForLock(preset.Id);
             auth = new LockAuth
             {

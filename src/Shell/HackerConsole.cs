@@ -993,19 +993,9 @@ namespace WinMorph.Shell
         {
             string expr = a.Trim();
             if (expr.Length == 0) { Print("calc 2*(3+4)", D); return; }
-            // tiny evaluator: DataTable.Compute handles + - * / ( ), ^ handled manually
-            expr = expr.Replace(",", ".").Replace("^", "**");
-            try
-            {
-                object v = expr.Contains("**") ? Pow(expr) : new System.Data.DataTable().Compute(expr, "");
-                Print("= " + Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture), White);
-            }
-            catch (Exception ex) { Print("calc: " + ex.Message, Red); }
-        }
-        private static double Pow(string e)
-        {
-            var parts = e.Split(new[] { "**" }, StringSplitOptions.None);
-            return Math.Pow(Convert.ToDouble(new System.Data.DataTable().Compute(parts[0], "")), Convert.ToDouble(new System.Data.DataTable().Compute(parts[1], "")));
+            double? v = SpotCalc.Eval(expr);
+            if (v == null) { Print("calc: " + L("kein gültiger ausdruck", "not a valid expression"), Red); return; }
+            Print("= " + SpotCalc.Format(v.Value), White);
         }
 
         private void Ask(string q)

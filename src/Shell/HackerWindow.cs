@@ -63,7 +63,7 @@ internal abstract class HackerWindow : Window
     protected Border Btn(string text, Action a)
     {
         var label = Text("[ " + text + " ]", G);
-        var b = Ui.Click(label, a, G, pad: new Thickness(2));
+        var b = Ui.Click(label, a, G, padding: new Thickness(2));
         b.MouseEnter += (_, _) => label.Foreground = Brushes.Black;
         b.MouseLeave += (_, _) => label.Foreground = Ui.B(G);
         b.Margin = new Thickness(0, 0, 6, 0); b.VerticalAlignment = VerticalAlignment.Center;

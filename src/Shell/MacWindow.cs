@@ -54,7 +54,7 @@ abstract class MacWindow : Window
     }
 
     // Windows pass their own caption height so their toolbar stays reachable by mouse.
-    public static void Chrome(Window w, double caption) => WindowChrome.SetWindowChrome(w, new WindowChrome
+    public static void Chrome(Window w, double caption = 40) => WindowChrome.SetWindowChrome(w, new WindowChrome
     {
         CaptionHeight = caption,
         ResizeBorderThickness = new Thickness(6),
@@ -63,17 +63,17 @@ abstract class MacWindow : Window
         UseAeroCaptionButtons = false,
     });
 
-    /// <summary>Rounded corners (Win 11), dark border, caption colours.</summary>
+    /// <summary>Rounded corners (Win 11), light border, caption colours.</summary>
     public static void Frame(Window w)
     {
         IntPtr h = new System.Windows.Interop.WindowInteropHelper(w).Handle;
         int c = 0xFFFFFF;             // caption = window white
-        int b = 0x1F1D1D;             // dark border
-        int cap = 0xCCC9C9;           // caption text colour
+        int text = 0x1F1D1D;          // dark caption text
+        int border = 0xCCC9C9;        // light grey border
         int round = 2;                // DWMWCP_ROUND
         W32.DwmSetWindowAttribute(h, 35, ref c, 4);     // DWMWA_CAPTION_COLOR
-        W32.DwmSetWindowAttribute(h, 36, ref b, 4);     // DWMWA_BORDER_COLOR
-        W32.DwmSetWindowAttribute(h, 34, ref cap, 4);   // DWMWA_TEXT_COLOR
+        W32.DwmSetWindowAttribute(h, 36, ref text, 4);  // DWMWA_TEXT_COLOR
+        W32.DwmSetWindowAttribute(h, 34, ref border, 4); // DWMWA_BORDER_COLOR
         W32.DwmSetWindowAttribute(h, 33, ref round, 4); // DWMWA_WINDOW_CORNER_PREFERENCE
     }
 
@@ -97,7 +97,7 @@ abstract class MacWindow : Window
         w.Show();
         w.Activate();
         W32.SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(w).Handle);
-        if (w.Content is FrameworkElement fe) MacStyle.Pop(fe);
+        if (w.Content is FrameworkElement fe) MacStyle.Pop(fe, new Point(0.5, 0.5));
     }
 
     // ---- shared 34 px ghost tool button — the one everyone's hover canon ----

@@ -53,12 +53,12 @@ internal static class Zen
         {
             focus = false;
             end = DateTime.Now.AddMinutes(5);
-            Notify.Show("Zen", L("Pause – 5 Minuten", "Break – 5 minutes"), duration: 12);
+            Notify.Show("Zen", L("Pause – 5 Minuten", "Break – 5 minutes"), seconds: 12);
         }
         else
         {
             end = DateTime.MinValue;
-            Notify.Show("Zen", L("Pause vorbei", "Break is over"), duration: 10);
+            Notify.Show("Zen", L("Pause vorbei", "Break is over"), seconds: 10);
         }
     }
 

@@ -82,7 +82,7 @@ namespace WinMorph.Shell
 
             bool term = t.Btn == BtnStyle.Text, zen = t.Id == "zen";
             var bg = System.Windows.Media.Color.FromRgb(t.MenuBg.R, t.MenuBg.G, t.MenuBg.B);
-            if (t.Menu == MenuStyle.Classic) bg = Ui.C(0x1E3350);
+            if (t.Menu == MenuKind.Seven) bg = Ui.C(0x1E3350);
             var ink = bg.R + bg.G + bg.B > 380 ? Ui.C(0x1E1E1E) : Ui.C(0xF2F2F2); // Schrift im echten Kontrast zum Menü
             if (zen) ink = ZenStyle.Ink;
             Background = Ui.B(bg);
@@ -96,7 +96,7 @@ namespace WinMorph.Shell
                                           : Ui.Glyph("\uE711", 10, ink),
                     () => { W32.Close(w.Hwnd); CloseNow(); },
                     term ? Ui.A(t.Accent, 80) : zen ? Ui.A(ZenStyle.Momiji, 200) : Ui.C(0xE81123),
-                    cr: new CornerRadius(term ? 0.0 : zen ? 10 : 3), pad: new Thickness(5, 3, 5, 3));
+                    radius: new CornerRadius(term ? 0.0 : zen ? 10 : 3), padding: new Thickness(5, 3, 5, 3));
                 DockPanel.SetDock(close, Dock.Right);
                 withclose.Children.Add(close);
                 var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
@@ -115,7 +115,7 @@ namespace WinMorph.Shell
                 var card = Ui.Click(new StackPanel { Children = { withclose, thumb } },
                     () => { activate(w); CloseNow(); },
                     zen ? Ui.C(0xFFFFFF, 140) : Ui.A(t.Accent, (byte)(term ? 40 : 70)),
-                    cr: new CornerRadius(term ? 0.0 : zen ? 16 : 8), pad: new Thickness(8));
+                    radius: new CornerRadius(term ? 0.0 : zen ? 16 : 8), padding: new Thickness(8));
                 card.Margin = new Thickness(2);
                 row.Children.Add(card);
                 targets.Add((w.Hwnd, thumb));

@@ -34,9 +34,9 @@ namespace WinMorph.Shell
             KeyDown += (s, e) => { if (e.Key == Key.Escape) Done(); };
 
             Color bg = Applier.Mix(Color.FromRgb(t.MenuBg.R, t.MenuBg.G, t.MenuBg.B), Colors.Black, 0.05);
-            Color fg = t.Menu == MenuKind.Win7 ? Ui.C(0x1E1E1E, 255) : t.MenuFg;
+            Color fg = t.Menu == MenuKind.Seven ? Ui.C(0x1E1E1E, 255) : t.MenuFg;
             Color hover = Ui.A(t.Accent, 0x5A);
-            if (t.Menu == MenuKind.Win7)
+            if (t.Menu == MenuKind.Seven)
             {
                 bg = Ui.C(0xF5F6F7, 255);
                 hover = Ui.C(0xDCEBFC, 255);

@@ -769,7 +769,7 @@ namespace WinMorph.Shell
             {
                 Child = tb, CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 4, 16, 5), MinWidth = minWidth, Cursor = Cursors.Hand,
                 Background = primary ? new LinearGradientBrush(Ui.C(0x2E8BFF), Ui.C(0x0A6FF0), 90) : Ui.B(0xFFFFFF, 0xEB),
-                BorderBrush = Ui.B(0, primary ? 0x28 : 0x1E), BorderThickness = new Thickness(0.6), Effect = new DropShadowEffect { BlurRadius = 2.5, ShadowDepth = 0.6, Direction = 270, Opacity = 0.16 },
+                BorderBrush = Ui.B(0, (byte)(primary ? 0x28 : 0x1E)), BorderThickness = new Thickness(0.6), Effect = new DropShadowEffect { BlurRadius = 2.5, ShadowDepth = 0.6, Direction = 270, Opacity = 0.16 },
             };
             b.MouseLeftButtonDown += (s, e) => { b.Opacity = 0.82; e.Handled = true; };
             b.MouseLeave += (s, e) => b.Opacity = 1;

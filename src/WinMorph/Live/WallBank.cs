@@ -19,26 +19,6 @@ using WinMorph.Core;
 
 namespace WinMorph.Live
 {
-    /// <summary>One choosable wallpaper.</summary>
-    public sealed class WallItem
-    {
-        public string Id;            // unique (also the thumbnail file name)
-        public string Scene;         // motion design id (when not a video)
-        public string VideoUrl;      // video file on the internet (or null)
-        public string ThumbUrl;      // preview image on the internet (or null)
-        public string Group;         // calm / hacker / abstract / nature / city
-        public string NameDe, NameEn;
-        public string TagDe, TagEn;  // small line under the name
-        public int SizeMb;           // approx. download size (info only)
-        public bool Interactive = true; // can the picture even be influenced?
-        public string Credit = "Mixkit (mixkit.co) – free licence";
-
-        /// <summary>This entry is a video (played on loop), not a motion design.</summary>
-        public bool IsVideo { get { return VideoUrl != null; } }
-        public string LocalVideo { get { return Path.Combine(WallCatalog.VideoDir, Id + ".mp4"); } }
-        public bool Downloaded { get { return !IsVideo || File.Exists(LocalVideo); } }
-    }
-
     /// <summary>The catalogue of wallpapers.</summary>
     public static class WallCatalog
     {

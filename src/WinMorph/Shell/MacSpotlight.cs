@@ -125,7 +125,7 @@ namespace WinMorph.Shell
             bar.Children.Add(inputStack);
 
             // macOS-Spotlight-Optik: die Leiste oben, die Ergebnisse als eigenständige Kachel darunter
-            var barPane = MacStyle.Glass(bar, 26, Ui.C(0xF6F6F8, 196), true, true, pop: true);
+            var barPane = MacStyle.Glass(bar, 26, Ui.C(0xF6F6F8, 196), true, true);
 
             list = new StackPanel { Margin = new Thickness(8, 4, 8, 8) };
             grid = new WrapPanel { Margin = new Thickness(8, 8, 8, 8), Visibility = Visibility.Collapsed };

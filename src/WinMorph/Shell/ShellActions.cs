@@ -84,7 +84,7 @@ namespace WinMorph.Shell
 
         // web results in the browser; an empty question opens the ChatGPT app
         public static void WebSearch(string q) => Run("https://www.bing.com/search?q=" + Uri.EscapeDataString(q));
-        public static void AskAi(string q)
+        public static void AskAi(string q = null)
         {
             if (string.IsNullOrWhiteSpace(q)) { AppCatalog.ChatGpt().Start(); return; }
             Run("https://chatgpt.com/?q=" + Uri.EscapeDataString(q));

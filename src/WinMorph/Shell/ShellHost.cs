@@ -53,7 +53,7 @@ public sealed class ShellHost
     {
         t = theme;
         this.preview = preview;
-        tracker = preview ? WindowTracker.Demo(t) : new(t, own: true);
+        tracker = preview ? WindowTracker.Demo(t) : new(t);
         tracker.Changed += () => { foreach (var r in refreshers) r(); };
         tracker.ForegroundChanged += () => { foreach (var r in refreshers) r(); CheckFullscreen(); };
         tracker.Changed += CheckFullscreen;
@@ -289,12 +289,12 @@ public sealed class ShellHost
             }
             else
             {
-                mc.HorizontalAlignment = t.Menu == MenuStyle.Alfred || t.Layout == BarLayout.Floating
+                mc.HorizontalAlignment = t.Menu == MenuKind.Palette || t.Layout == BarLayout.Floating
                     ? HorizontalAlignment.Center : HorizontalAlignment.Left;
-                mc.VerticalAlignment = t.Menu == MenuStyle.Alfred
+                mc.VerticalAlignment = t.Menu == MenuKind.Palette
                     ? VerticalAlignment.Top
                     : t.Layout == BarLayout.TerminalTop ? VerticalAlignment.Top : VerticalAlignment.Bottom;
-                if (t.Menu == MenuStyle.Alfred) mc.Margin = new Thickness(0, h * 0.20, 0, 0);
+                if (t.Menu == MenuKind.Palette) mc.Margin = new Thickness(0, h * 0.20, 0, 0);
                 area.Children.Add(mc);
             }
         }
@@ -514,6 +514,26 @@ public sealed class ShellHost
             { // Win+R: run dialog
                 swallowedDuringWin = true;
                 RunOnUi(() => { console?.SafeHide(); ShellActions.RunDialog(); });
+                return true;
+            }
+            // the hacker keys the console's help promises
+            if (Hacker && vk == 0x0D)
+            { // Win+Enter: windows terminal
+                swallowedDuringWin = true;
+                RunOnUi(HackerConsole.OpenTerminal);
+                return true;
+            }
+            if (Hacker && vk is >= 0x31 and <= 0x39)
+            { // Win+1..9: the nth window, numbered as the console's 'windows' lists them
+                swallowedDuringWin = true;
+                int n = (int)vk - 0x31;
+                RunOnUi(() => { if (n < tracker.Windows.Count) W32.Activate(tracker.Windows[n].Hwnd); });
+                return true;
+            }
+            if (Hacker && vk == 0x51 && W32.KeyDown(SHIFT))
+            { // Win+Shift+Q: close the active window
+                swallowedDuringWin = true;
+                RunOnUi(() => W32.Close(W32.GetForegroundWindow()));
                 return true;
             }
             return false;
@@ -841,7 +861,7 @@ public sealed class ShellHost
         inner.Children.Add(DockItems(Orientation.Horizontal, t.DockIcon));
         inner.Children.Add(cue());
         inner.Children.Add(Tray());
-        var pill = ZenStyle.Pane(inner, t.Radius, 150, top: true);
+        var pill = ZenStyle.Pane(inner, t.Radius, 150);
         pill.Height = t.BarHeight; pill.HorizontalAlignment = HorizontalAlignment.Center;
         pill.VerticalAlignment = VerticalAlignment.Center;
         // Blur must be off so the shadow has room to render.
@@ -1977,7 +1997,7 @@ public sealed class ShellHost
             Background = Ui.B(0x000000, 40) });
         inner.Children.Add(right);
         var pane = MacStyle.Glass(inner, 22, Ui.C(0xFFFFFF, 92),
-            shadow: true, corners: true);
+            shadow: true);
         pane.Height = icon + 12;
         pane.HorizontalAlignment = HorizontalAlignment.Center;
         pane.VerticalAlignment = VerticalAlignment.Bottom;

@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Windows.Interop;
 using System.Linq;
 using WinMorph.Core;
-using WinMorph.Platform;
 
 namespace WinMorph.Shell
 {
@@ -201,7 +200,7 @@ namespace WinMorph.Shell
             };
 
             var pane = MacStyle.Glass(grid, Math.Round(cell * 0.19) + 11,
-                Ui.C(0xECECEF, 196), specular: true, bloom: true, tint: true);
+                Ui.C(0xECECEF, 196));
             var outer = new Border { Child = pane, Padding = new Thickness(30) };
             Loaded += (_, _) => MacStyle.Pop(pane, new Point(0.5, 0.5), 0.97, 140);
             return outer;

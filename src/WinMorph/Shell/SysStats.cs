@@ -10,8 +10,8 @@ internal static class SysStats
     [StructLayout(LayoutKind.Sequential)] struct MEMSTAT { public uint len, load; public ulong total, avail, tp, ap, tv, av, ae; }
     [DllImport("kernel32.dll")] static extern bool GlobalMemoryStatusEx(ref MEMSTAT m);
     [StructLayout(LayoutKind.Sequential)]
-    struct POWERSTATUS { public byte ac, flag, percent, saver; public int life, full; }
-    [DllImport("kernel32.dll")] static extern bool GetSystemPowerStatus(out POWERSTATUS s);
+    internal struct POWERSTATUS { public byte ac, flag, percent, saver; public int life, full; }
+    [DllImport("kernel32.dll")] internal static extern bool GetSystemPowerStatus(out POWERSTATUS s);
     static long li, lk, lu; static double lastCpu; static DateTime lastCpuAt;
 
     public static double Cpu()
@@ -25,9 +25,8 @@ internal static class SysStats
     /// <summary>Akku-Füllstand in % und Ladezustand, false wenn der Rechner keinen Akku hat.</summary>
     public static bool Battery(out int percent, out bool charging)
     {
-        percent = 0; charging = false;
-        if (!GetSystemPowerStatus(out var s) || s.flag == 128 || s.flag == 255 || s.percent > 100) return false;
-        percent = s.percent; charging = s.ac == 1; return true;
+        var b = Hardware.Battery();
+        percent = b?.Percent ?? 0; charging = b?.Plugged ?? false; return b != null;
     }
 
     /// <summary>Gesamt- und verfügbarer Arbeitsspeicher in Bytes (0, 0 bei Fehler).</summary>

@@ -55,7 +55,7 @@ internal sealed class MacMenu : Window
     }
     static double Scale() { W32.PrimaryMonitor(out var s); return s; }
 
-    public static MacMenu AtCursor(IList<Item> items)
+    public static MacMenu AtCursor(List<Item> items)
     {
         W32.GetCursorPos(out var p);
         double s = Scale();
@@ -211,7 +211,7 @@ internal sealed class MacMenu : Window
 
     bool closing;
     public event Action Closing2;
-    public void Dismiss(bool instant)
+    public void Dismiss(bool instant = false)
     {
         if (closing) return;
         closing = true;
@@ -332,7 +332,7 @@ internal sealed class MacAlert : Window
     }
 
     // Wrong-password feedback: shakes the card.
-    public void ShakeIt() => MacStyle.Shake(Content, 11);
+    public void ShakeIt() => MacStyle.Shake((UIElement)Content, 11);
 }
 
 // Context menu rendered in the palette of the currently active theme.

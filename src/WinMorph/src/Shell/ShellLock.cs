@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -169,29 +168,13 @@ namespace WinMorph.Shell
         }
     }
 
-    /// windows hello consent prompt bound to a window. the interop interface is taken
-    /// from the winrt activation factory of userconsentverifier and called directly.
+    /// windows hello consent prompt bound to a window, through the interop call of
+    /// userconsentverifier that the windows projection holds.
     static class HelloInterop
     {
-        [ComImport, Guid("39E050C3-4E74-441A-8DC0-B81104DF949C"),
-         InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-        interface IUserConsentVerifierInterop
-        {
-            [MethodImpl(MethodImplOptions.PreserveSig)]
-            int RequestVerificationForWindowAsync(
-                IntPtr appWindow, [MarshalAs(UnmanagedType.HString)] string message,
-                [In] ref Guid riid, out IntPtr asyncOperation);
-        }
-
         public static async System.Threading.Tasks.Task<UserConsentVerificationResult> Request(IntPtr hwnd, string message)
         {
-            var interop = (IUserConsentVerifierInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(UserConsentVerifier));
-            Guid guid = new Guid("fd596ffd-2318-558f-9dbe-d21df43764a5");
-            int hr = interop.RequestVerificationForWindowAsync(hwnd, message, ref guid, out IntPtr op);
-            if (hr < 0) Marshal.ThrowExceptionForHR(hr);
-            var result = (Windows.Foundation.IAsyncOperation<UserConsentVerificationResult>)Marshal.GetObjectForIUnknown(op);
-            Marshal.Release(op);
-            return await result;
+            return await UserConsentVerifierInterop.RequestVerificationForWindowAsync(hwnd, message);
         }
     }
 }

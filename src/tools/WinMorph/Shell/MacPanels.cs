@@ -30,7 +30,7 @@ static partial class MacPanels
     static Rect lastAnchor;
 
     // A popover measures to its content and floats right below the clock / tray icon.
-    public static bool Toggle(ShellTheme t, string kind, Rect anchor, Action? closed)
+    public static bool Toggle(ShellTheme t, string kind, Rect anchor, Action? closed = null)
     {
         if (kind != "nc" && kind != "stack" && anchor.Width > 0) lastAnchor = anchor;
         if (open is not null && openKind == kind) { Close(open); return false; }
@@ -192,7 +192,7 @@ static partial class MacPanels
         };
         openBox.MouseLeftButtonUp += (s, e) => { e.Handled = true; MacPanels.Close(w, true); MacFiles.Open(folder); };
         col.Children.Add(openBox);
-        var pane = MacStyle.Glass(col, 18, Ui.C(0xF4F4F6, 214), behindWindow: true, bluredge: true);
+        var pane = MacStyle.Glass(col, 18, Ui.C(0xF4F4F6, 214), behind: true);
         w.Content = new Border { Child = pane, Padding = new System.Windows.Thickness(24, 24, 24, 30) };
         w.Loaded += (s, e) =>
         {
@@ -737,7 +737,7 @@ static partial class MacPanels
             col.Children.Add(body);
         }
         row.Children.Add(col);
-        var pane = MacStyle.Glass(row, 20, Ui.C(0xF5F5F7, 190), behindWindow: behind, bluredge: true);
+        var pane = MacStyle.Glass(row, 20, Ui.C(0xF5F5F7, 190), behind: behind);
         pane.Width = width;
         return pane;
     }
@@ -782,10 +782,41 @@ static partial class MacPanels
         grid.Children.Add(cal);
         System.Windows.Controls.Grid.SetColumn(grid, 1);
         card.Children.Add(grid);
-        var pane = MacStyle.Glass(card, 22, Ui.C(0xF5F5F7, 200), behindWindow: true, bluredge: true);
+        var pane = MacStyle.Glass(card, 22, Ui.C(0xF5F5F7, 200), behind: true);
         pane.Width = 344; pane.Margin = new System.Windows.Thickness(0, 0, 0, 10);
         pane.Cursor = System.Windows.Input.Cursors.Hand;
         pane.MouseLeftButtonUp += (s, e) => { MacPanels.CloseAll(); ShellActions.Run("outlookcal:"); };
+        return pane;
+    }
+
+    // Battery card: a large battery with the charge, the percentage and the power source or time left.
+    static Grid BatteryWidget(Hardware.BatteryState bat)
+    {
+        var card = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(16, 12, 16, 12) };
+        var icon = new Grid { Margin = new System.Windows.Thickness(-8, -20, 10, -20) };
+        icon.Children.Add(MacStyle.Sym("battery", 96, MacStyle.Label, bat.Percent));
+        if (bat.Charging || bat.Plugged)
+        {
+            var bolt = MacStyle.Sym("bolt", 30, bat.Percent > 55 ? Colors.White : MacStyle.Label, -1, 1);
+            bolt.Margin = new System.Windows.Thickness(0, 0, 8, 0);
+            icon.Children.Add(bolt);
+        }
+        System.Windows.Controls.DockPanel.SetDock(icon, System.Windows.Controls.Dock.Left);
+        card.Children.Add(icon);
+        var text = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        text.Children.Add(T(L("BATTERIE", "BATTERY"), 11, bat.Percent <= 10 && !bat.Plugged ? MacStyle.Red : MacStyle.Green, FontWeights.SemiBold));
+        var pct = MacStyle.Text(bat.Percent + " %", 30, MacStyle.Label, FontWeights.Light, true);
+        pct.Margin = new System.Windows.Thickness(-1, -2, 0, 0);
+        text.Children.Add(pct);
+        text.Children.Add(T(bat.Charging ? L("Wird geladen", "Charging")
+            : bat.Plugged ? L("Netzteil angeschlossen", "Power Adapter")
+            : bat.Left.HasValue ? L("Noch etwa ", "About ") + Hardware.Duration(bat.Left.Value, De) + L("", " remaining")
+            : L("Batteriebetrieb", "On Battery"), 12, MacStyle.Secondary));
+        card.Children.Add(text);
+        var pane = MacStyle.Glass(card, 22, Ui.C(0xF5F5F7, 200), behind: true);
+        pane.Width = 344; pane.Margin = new System.Windows.Thickness(0, 0, 0, 10);
+        pane.Cursor = System.Windows.Input.Cursors.Hand;
+        pane.MouseLeftButtonUp += (s, e) => { MacPanels.CloseAll(); ShellActions.Run("ms-settings:batterysaver"); };
         return pane;
     }
 
