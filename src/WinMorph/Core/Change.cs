@@ -70,9 +70,8 @@ namespace WinMorph.Core
                 Now = frames ? L("Titelleisten im Stil von ", "title bars styled as ") + olook
                              : L("Windows-Farben", "Windows colours"),
             });
-            // Cursors only switch for the frame looks that ship a pointer scheme
-            // (Win7 / Terminal). Others keep your own pointer.
-            bool cur = frames && (preset == "win7" || preset == "terminal");
+            // Cursors switch with every look (CursorSkin.Apply ships a scheme for each).
+            bool cur = frames;
             list.Add(new Change
             {
                 Group = "shell", Title = L("Mauszeiger", "Mouse pointers"), Active = cur,
@@ -80,7 +79,9 @@ namespace WinMorph.Core
                 Now = cur
                     ? (preset == "win7"
                         ? L("Aero-Zeiger (nur solange der Look läuft)", "Aero pointers (only while the look runs)")
-                        : L("Hacker-Zeiger (nur solange der Look läuft)", "hacker pointers (only while the look runs)"))
+                        : preset == "terminal"
+                        ? L("Hacker-Zeiger (nur solange der Look läuft)", "hacker pointers (only while the look runs)")
+                        : L("Zeiger im Stil von " + olook + " (nur solange der Look läuft)", "pointers styled as " + olook + " (only while the look runs)"))
                     : L("dein Zeigerschema", "your pointer scheme"),
             });
             bool auto = Autostart.Exists;

@@ -73,12 +73,8 @@ namespace WinMorph.Live
             }
         }
 
-        // the user's terminal colour (registry); terminal green if it cannot be read
-        static Color Tint()
-        {
-            try { return ShellThemes.HackerColor; }
-            catch { return Color.FromRgb(0x00, 0xFF, 0x41); }
-        }
+        // the user's terminal colour
+        static Color Tint() => ShellThemes.HackerColor;
 
         static Color Named(string en)
         {

@@ -184,7 +184,7 @@ internal static class W32
     // ---- shell32, gdi32, ole32 -----------------------------------------
 
     [DllImport("shell32.dll")] public static extern UIntPtr SHAppBarMessage(uint msg, ref APPBARDATA data);
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SHGetFileInfo(string path, uint attr, ref SHFILEINFO info, uint size, uint flags);
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] public static extern IntPtr SHGetFileInfo(string path, uint attr, ref SHFILEINFO info, uint size, uint flags);
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern int SHCreateItemFromParsingName(string path, IntPtr bindCtx, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IShellItemImageFactory item);
     [DllImport("shell32.dll")]
@@ -194,7 +194,7 @@ internal static class W32
     [DllImport("ole32.dll")] static extern int PropVariantClear(ref PROPVARIANT pv);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    struct SHFILEINFO
+    public struct SHFILEINFO
     {
         public IntPtr hIcon;
         public int iIcon;
