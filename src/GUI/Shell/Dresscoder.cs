@@ -323,7 +323,7 @@ namespace WinMorph.Shell {
             return new AppEntry { Name = name, ExePath = fallbackExe, Launch = fallbackExe };
         }
 
-        static string WinInfoName(string exe) {
+        internal static string WinInfoName(string exe) {
             try {
                 var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe);
                 if (!string.IsNullOrWhiteSpace(fvi.FileDescription)) return fvi.FileDescription;

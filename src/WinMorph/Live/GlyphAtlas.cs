@@ -58,8 +58,10 @@ namespace WinMorph.Live
         public void Draw(Scene s, int index, int x, int y, Color c, double alpha, bool opaque)
         {
             if (opaque)
-                for (int j = Math.Max(0, y); j < Math.Min(s.H, y + CH); j++)
-                    Array.Clear(s.Px, j * s.W + Math.Max(0, x), Math.Max(0, Math.Min(s.W, x + CW) - Math.Max(0, x)));
+            {
+                int x0 = Math.Max(0, x), n = Math.Min(s.W, x + CW) - x0;
+                for (int j = Math.Max(0, y); n > 0 && j < Math.Min(s.H, y + CH); j++) Array.Clear(s.Px, j * s.W + x0, n);
+            }
             if (index < 0 || index >= masks.Length) return;
             var m = masks[index];
             SceneText.Draw(s.Px, s.W, s.H, m, x + (CW - m.W) / 2, y, c, Math.Max(0, Math.Min(1, alpha)));

@@ -86,11 +86,7 @@ namespace WinMorph.Live
 
         protected static uint Rgb(int r, int g, int b) => (uint)(Cl(r) << 16 | Cl(g) << 8 | Cl(b));
 
-        protected static Color Mix(Color a, Color b, double t)
-        {
-            t = Math.Max(0, Math.Min(1, t));
-            return Color.FromRgb((byte)(a.R + (b.R - a.R) * t), (byte)(a.G + (b.G - a.G) * t), (byte)(a.B + (b.B - a.B) * t));
-        }
+        protected static Color Mix(Color a, Color b, double t) => Core.Applier.Mix(a, b, t);
 
         protected void Fill(uint rgb) => Array.Fill(Px, rgb);
 

@@ -1,6 +1,5 @@
 using System;
-using System.Diagnostics;
-using System.IO;
+using System.Collections.Concurrent;
 using System.Windows.Media;
 
 namespace WinMorph.Shell;
@@ -15,24 +14,10 @@ public sealed class WinInfo
     public string? AppId;
     public ImageSource? Icon;
 
-    /// <summary>Friendly program name: the exe's file description, else its file name; null without an
-    /// exe path (callers fall back to the title). Read once per path: the task buttons ask on every refresh.</summary>
-    public string? AppName
-    {
-        get
-        {
-            if (ExePath == null) return null;
-            if (nameOf != ExePath)
-            {
-                string? desc = null;
-                try { desc = FileVersionInfo.GetVersionInfo(ExePath).FileDescription?.Trim(); } catch { }
-                name = string.IsNullOrEmpty(desc) ? Path.GetFileNameWithoutExtension(ExePath) : desc;
-                nameOf = ExePath;
-            }
-            return name;
-        }
-    }
-    string? name, nameOf;
+    /// <summary>Friendly program name (AppCatalog.WinInfoName); null without an exe path (callers fall
+    /// back to the title). Read once per path: the task buttons ask on every refresh.</summary>
+    public string? AppName => ExePath == null ? null : names.GetOrAdd(ExePath, AppCatalog.WinInfoName);
+    static readonly ConcurrentDictionary<string, string> names = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The "same app" key: the app id, else the exe path, else the window itself.</summary>
     public string Key => AppId != null ? AppId.ToLowerInvariant()
