@@ -215,7 +215,7 @@ namespace WinMorph.Core
                 return !p[1].Equals(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP", StringComparison.OrdinalIgnoreCase);
             if (p[1].Equals(@"HKCU\Control Panel\Desktop", StringComparison.OrdinalIgnoreCase))
                 return p[2] != "WallpaperStyle" && p[2] != "TileWallpaper" && p[2] != "SCRNSAVE.EXE"
-                    && p[2] != "ScreenSaverIsSecure" && p[2] != "ScreenSaveTimeOut";
+                    && p[2] != "ScreenSaverIsSecure" && p[2] != "ScreenSaveTimeOut" && p[2] != "ScreenSaveActive";
             return !DesignKeys.Any(k => p[1].Equals(k, StringComparison.OrdinalIgnoreCase));
         });
 

@@ -76,7 +76,7 @@ namespace WinMorph.Core
         }
 
         // WPF drawing needs an STA thread: off one, run on a temporary one
-        private static T Sta<T>(Func<T> f)
+        internal static T Sta<T>(Func<T> f)
         {
             if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) return f();
             T r = default!;

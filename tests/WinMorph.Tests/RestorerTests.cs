@@ -22,6 +22,7 @@ public class RestorerTests
             "VAL\tWALL", "VAL\tLOCKIMG",
             "REG\tHKCU\\Control Panel\\Desktop\tWallpaperStyle",
             "REG\thkcu\\control panel\\desktop\tSCRNSAVE.EXE",
+            "REG\tHKCU\\Control Panel\\Desktop\tScreenSaveActive",
             "REG\tHKCU\\Software\\WinMorph\tLastPreset",
             "REG\tHKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\ContentDeliveryManager\tRotatingLockScreenOverlayEnabled",
             "KEY\tHKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\PersonalizationCSP")));

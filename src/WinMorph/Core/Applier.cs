@@ -13,10 +13,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
 using System.Windows.Media;
 using Microsoft.Win32;
 using WinMorph.Live;
@@ -89,7 +87,7 @@ namespace WinMorph.Core
         void DesktopPass(Preset p, ApplyOptions o)
         {
             string poster = "";
-            try { poster = Sta(() => WallpaperArt.RenderForScreen(p)); }
+            try { poster = WallpaperArt.RenderForScreen(p); }   // renders on its own STA thread
             catch { }
             if (!File.Exists(poster)) Problems.Add(L("Hintergrundbild", "wallpaper"));
             LiveWall.Apply(backup, o.LiveSpec, poster, true);
@@ -102,6 +100,7 @@ namespace WinMorph.Core
             backup.Reg(Cdm, "RotatingLockScreenOverlayEnabled");
             backup.Reg(Desktop, "SCRNSAVE.EXE");
             backup.Reg(Desktop, "ScreenSaverIsSecure");
+            backup.Reg(Desktop, "ScreenSaveActive");
             backup.Reg(ShellControl.SettingsKey, "LastPreset");
             bool kept;
             if (!backup.Has("VAL\tLOCKIMG"))
@@ -133,7 +132,7 @@ namespace WinMorph.Core
             else
             {
                 string? f = null;
-                try { f = Sta(() => LockScreen.RenderForWindows(p)); }
+                try { f = WallpaperArt.Sta(() => LockScreen.RenderForWindows(p)); }   // WPF needs an STA thread
                 catch { }
                 if (f == null || !LockImage.Set(f)) Problems.Add(L("Sperrbildschirm-Bild", "lock screen picture"));
             }
@@ -159,25 +158,6 @@ namespace WinMorph.Core
         static string StepExtra(Backup step, string suffix)
         {
             return Path.Combine(Path.GetDirectoryName(step.File)!, Path.GetFileNameWithoutExtension(step.File) + "-" + suffix);
-        }
-
-        /// <summary>WPF rendering needs an STA thread; Apply runs on a pool thread from the window.</summary>
-        static T Sta<T>(Func<T> work)
-        {
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) return work();
-            T result = default!;
-            Exception? error = null;
-            var t = new Thread(() =>
-            {
-                try { result = work(); }
-                catch (Exception ex) { error = ex; }
-                finally { System.Windows.Threading.Dispatcher.FromThread(Thread.CurrentThread)?.InvokeShutdown(); }
-            }) { IsBackground = true, Name = "WinMorph render" };
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-            return result;
         }
 
         // ============================================================ colours
@@ -313,6 +293,9 @@ namespace WinMorph.Core
             try
             {
                 string dir = Path.GetDirectoryName(Path.GetFullPath(backupFile))!;
+                // nothing of ours there: record nothing, or every reset would need administrator rights
+                using (var k0 = Reg.Open(Csp))
+                    if (k0 == null || !(IsOurs(k0.GetValue("LockScreenImagePath"), dir) || IsOurs(k0.GetValue("LockScreenImageUrl"), dir))) return 0;
                 var b = new Backup(backupFile);
                 b.Key(Csp);
                 b.Reg(Csp, "LockScreenImagePath");
@@ -344,7 +327,7 @@ namespace WinMorph.Core
 
         /// <summary>Makes WinMorph the screen saver: a WinMorph.scr copy of this program next to
         /// it (Windows starts it with /s and it shows the look's lock screen). The caller records
-        /// SCRNSAVE.EXE and ScreenSaverIsSecure; ScreenSaverIsSecure stays as the user had it.</summary>
+        /// SCRNSAVE.EXE, ScreenSaveActive and ScreenSaverIsSecure; the last stays as the user had it.</summary>
         public static void InstallLockSaver()
         {
             string exe = Process.GetCurrentProcess().MainModule!.FileName;

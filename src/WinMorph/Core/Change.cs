@@ -216,7 +216,7 @@ namespace WinMorph.Core
             {
                 if (name == "WallpaperStyle" || name == "TileWallpaper")
                     return new Change { Group = "desktop", Title = L("Hintergrundbild", "Wallpaper"), Before = "", Now = "" };
-                if (name == "SCRNSAVE.EXE" || name == "ScreenSaverIsSecure")
+                if (name == "SCRNSAVE.EXE" || name == "ScreenSaverIsSecure" || name == "ScreenSaveActive")
                     return new Change { Group = "lock", Title = L("Bildschirmschoner-Bild", "Screen saver picture"), Before = L("dein Bildschirmschoner", "your screen saver"), Now = L("WinMorph-Sperrbildschirm", "WinMorph lock screen") };
                 return null;
             }
