@@ -29,9 +29,6 @@ namespace WinMorph.Core
             (0.95, 0.80, 1.02, 0.80, 0.09, 0x7ED957, 70),
         };
 
-        // glyphs of the code rain (half-width katakana fall back to a Japanese font)
-        private const string Glyphs = "ｱｲｳｴｵｶｷｸｹｺｻｼｽｾｿﾀﾁﾂﾃﾄﾅﾆﾇﾈﾊﾋﾌﾍﾎﾏﾐﾑﾒﾓﾔﾕﾖﾗﾘﾙﾚﾛﾜﾝ0123456789:.=*+-<>";
-
         /// <summary>The look's wallpaper at w x h, frozen. detail: false is a fast draft.
         /// Never throws: on failure a plain picture in the accent colour.</summary>
         public static BitmapSource Render(Preset p, int w, int h, bool detail = true)
@@ -45,8 +42,9 @@ namespace WinMorph.Core
         /// The path changes only when the picture does (size, look, hacker colour for Matrix).</summary>
         public static string RenderForScreen(Preset p)
         {
-            var b = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
-            string name = p.Id + "-" + b.Width + "x" + b.Height;
+            var m = W32.PrimaryMonitor(out _).rcMonitor;
+            int bw = m.Right - m.Left, bh = m.Bottom - m.Top;
+            string name = p.Id + "-" + bw + "x" + bh;
             if (p.Wall == WallKind.Matrix)
             {
                 var c = ShellThemes.HackerColor;
@@ -58,7 +56,7 @@ namespace WinMorph.Core
             if (File.Exists(file)) return file;
             // write beside it and move, so nobody reads a half-written file
             string tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            RenderToFile(p, tmp, b.Width, b.Height);
+            RenderToFile(p, tmp, bw, bh);
             File.Move(tmp, file, true);
             return file;
         }
@@ -207,14 +205,14 @@ namespace WinMorph.Core
                     int len = rnd.Next(5, 24), end = rnd.Next(0, rows + len / 2);
                     var sb = new StringBuilder();
                     for (int j = 0; j < len - 1; j++)
-                        sb.Append(j > 0 ? "\n" : "").Append(Glyphs[rnd.Next(Glyphs.Length)]);
+                        sb.Append(j > 0 ? "\n" : "").Append(Live.MatrixScene.Glyphs[rnd.Next(Live.MatrixScene.Glyphs.Length)]);
                     byte a = (byte)rnd.Next(40, 110);
                     var fg = new LinearGradientBrush(Color.FromArgb(0, tint.R, tint.G, tint.B), Color.FromArgb(a, tint.R, tint.G, tint.B), 90);
                     fg.Freeze();
                     double x = i * cell + cell * 0.1;
                     dc.DrawText(Text(sb.ToString(), face, cell, fg), new Point(x, (end - len + 1) * cell));
                     if (detail)
-                        dc.DrawText(Text(Glyphs[rnd.Next(Glyphs.Length)].ToString(), face, cell, head), new Point(x, end * cell));
+                        dc.DrawText(Text(Live.MatrixScene.Glyphs[rnd.Next(Live.MatrixScene.Glyphs.Length)].ToString(), face, cell, head), new Point(x, end * cell));
                 }
             }
 

@@ -139,8 +139,7 @@ namespace WinMorph.Shell
         {
             var p = Presets.Find(presetId) ?? Presets.All[0];
             var t = ShellThemes.ForLock(p.Id);
-            try { return Snap(() => primary ? BuildLock(t, p, new LockAuth()) : BuildSecondary(t, p), w, h, scale); }
-            finally { StopTimers(); }
+            return Snap(() => primary ? BuildLock(t, p, new LockAuth()) : BuildSecondary(t, p), w, h, scale);
         }
 
         /// <summary>The picture behind Windows' own sign-in: the backdrop alone at the size of the

@@ -131,9 +131,7 @@ namespace WinMorph.Core
             if (!kept) Problems.Add(L("Sperrbildschirm-Bild (dein Bild ließ sich nicht sichern)", "lock screen picture (yours could not be saved)"));
             else
             {
-                string? f = null;
-                try { f = WallpaperArt.Sta(() => LockScreen.RenderForWindows(p)); }   // WPF needs an STA thread
-                catch { }
+                string? f = WallpaperArt.Sta(() => LockScreen.RenderForWindows(p));   // WPF needs an STA thread; null on failure
                 if (f == null || !LockImage.Set(f)) Problems.Add(L("Sperrbildschirm-Bild", "lock screen picture"));
             }
             try { InstallLockSaver(); }

@@ -63,7 +63,7 @@ namespace WinMorph.Core
             string xml =
                 "<?xml version=\"1.0\" encoding=\"UTF-16\"?>" +
                 "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">" +
-                "<RegistrationInfo><Description>WinMorph design shell</Description></RegistrationInfo>" +
+                "<RegistrationInfo><Description>" + (Loc.De ? "WinMorph-Design-Shell" : "WinMorph design shell") + "</Description></RegistrationInfo>" +
                 "<Triggers><LogonTrigger><Enabled>true</Enabled><UserId>" + user + "</UserId></LogonTrigger></Triggers>" +
                 "<Principals><Principal id=\"Author\"><UserId>" + user + "</UserId>" +
                 "<LogonType>InteractiveToken</LogonType><RunLevel>LeastPrivilege</RunLevel></Principal></Principals>" +

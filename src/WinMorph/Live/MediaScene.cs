@@ -81,7 +81,6 @@ namespace WinMorph.Live
             rtb.Clear();
             rtb.Render(dv);
             rtb.CopyPixels(Px, W * 4, 0);
-            for (int i = 0; i < Px.Length; i++) Px[i] &= 0xFFFFFFu;
         }
 
         // uniform-to-fill rect for a w×h picture, centred

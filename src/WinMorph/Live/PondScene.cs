@@ -67,7 +67,6 @@ namespace WinMorph.Live
             }
             rtb.Render(dv);
             rtb.CopyPixels(Px, W * 4, 0);
-            for (int i = 0; i < Px.Length; i++) Px[i] &= 0xFFFFFFu;
         }
     }
 }

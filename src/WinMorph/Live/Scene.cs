@@ -76,11 +76,7 @@ namespace WinMorph.Live
         // the user's terminal colour
         static Color Tint() => ShellThemes.HackerColor;
 
-        static Color Named(string en)
-        {
-            uint c = ShellThemes.HackerColors.First(x => x.En == en).Rgb;
-            return Color.FromRgb((byte)(c >> 16), (byte)(c >> 8), (byte)c);
-        }
+        static Color Named(string en) => Ui.C(ShellThemes.HackerColors.First(x => x.En == en).Rgb);
 
         // ── drawing helpers; all clip to the buffer ──
 

@@ -25,7 +25,6 @@ internal sealed class BarWindow : Window
     static readonly uint ownPid = (uint)Process.GetCurrentProcess().Id;
 
     readonly double thickness;
-    readonly bool blur;
     IntPtr hwnd;
     bool registered, full;
     W32.RECT monitor, lastWork;
@@ -36,7 +35,6 @@ internal sealed class BarWindow : Window
         Edge = edge;
         MonitorIndex = monitorIndex;
         this.thickness = thickness;
-        this.blur = blur;
         Title = "WinMorph";
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;

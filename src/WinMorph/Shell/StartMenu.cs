@@ -252,7 +252,11 @@ internal sealed class StartMenu : Window
     private void Mark()
     {
         var on = t.Menu == MenuKind.Launchpad ? Ui.B(0xFFFFFF, 0x30) : Ui.B(t.MenuHover);
-        for (int i = 0; i < picks.Count; i++) picks[i].row.Background = i == sel ? on : Brushes.Transparent;
+        for (int i = 0; i < picks.Count; i++)
+        {
+            var b = i == sel ? on : Brushes.Transparent;
+            picks[i].row.Background = b; picks[i].row.Tag = b;   // Ui.Click restores Tag on mouse leave
+        }
         if (sel >= 0 && sel < picks.Count) picks[sel].row.BringIntoView();
     }
 
@@ -394,7 +398,7 @@ internal sealed class StartMenu : Window
             side.Children.Add(b);
         }
         void line() => side.Children.Add(new Border { Height = 1, Margin = new Thickness(8, 4, 8, 4), Background = Ui.B(Ui.A(t.MenuSideFg, 40)) });
-        place(ShellActions.UserName, user, () => ShellActions.Files(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
+        place(ShellActions.UserName, user, () => ShellActions.Folder(Environment.SpecialFolder.UserProfile));
         place(L("Dokumente", "Documents"), Ui.FolderIcon(Environment.SpecialFolder.MyDocuments), () => ShellActions.Folder(Environment.SpecialFolder.MyDocuments));
         place(L("Bilder", "Pictures"), Ui.FolderIcon(Environment.SpecialFolder.MyPictures), () => ShellActions.Folder(Environment.SpecialFolder.MyPictures));
         place(L("Musik", "Music"), Ui.FolderIcon(Environment.SpecialFolder.MyMusic), () => ShellActions.Folder(Environment.SpecialFolder.MyMusic));
@@ -525,7 +529,7 @@ internal sealed class StartMenu : Window
         who.Children.Add(name);
         var foot = new DockPanel { Margin = new Thickness(2, 10, 0, 0) };
         foot.Children.Add(stones);
-        var me = Ui.Click(who, () => Go(() => ShellActions.Files(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))),
+        var me = Ui.Click(who, () => Go(() => ShellActions.Folder(Environment.SpecialFolder.UserProfile)),
             t.MenuHover, radius: new CornerRadius(19), padding: new Thickness(4));
         me.HorizontalAlignment = HorizontalAlignment.Left;
         foot.Children.Add(me);

@@ -223,10 +223,10 @@ internal static class W32
     struct DIBSECTION { public BITMAP dsBm; public BITMAPINFOHEADER dsBmih; public uint bf0, bf1, bf2; public IntPtr dshSection; public uint dsOffset; }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct PROPERTYKEY { public Guid fmtid; public uint pid; }
+    internal struct PROPERTYKEY { public Guid fmtid; public uint pid; }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct PROPVARIANT { public ushort vt, r1, r2, r3; public IntPtr p, p2; }
+    internal struct PROPVARIANT { public ushort vt, r1, r2, r3; public IntPtr p, p2; }
 
     [ComImport, Guid("bcc18b79-ba16-442f-80c4-8a59c30c463b"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IShellItemImageFactory
@@ -235,7 +235,7 @@ internal static class W32
     }
 
     [ComImport, Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IPropertyStore
+    internal interface IPropertyStore
     {
         [PreserveSig] int GetCount(out uint count);
         [PreserveSig] int GetAt(uint index, out PROPERTYKEY key);
@@ -337,14 +337,17 @@ internal static class W32
     {
         var iid = typeof(IPropertyStore).GUID;
         if (SHGetPropertyStoreForWindow(h, ref iid, out var store) != 0 || store == null) return null;
-        try
-        {
-            var key = new PROPERTYKEY { fmtid = new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), pid = 5 };
-            if (store.GetValue(ref key, out var pv) != 0) return null;
-            try { return pv.vt == 31 /* VT_LPWSTR */ ? Marshal.PtrToStringUni(pv.p) : null; }
-            finally { PropVariantClear(ref pv); }
-        }
+        try { return PropString(store, new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), 5); }
         finally { Marshal.ReleaseComObject(store); }
+    }
+
+    /// <summary>A string property of a property store, or null.</summary>
+    internal static string? PropString(IPropertyStore store, Guid fmtid, uint pid)
+    {
+        var key = new PROPERTYKEY { fmtid = fmtid, pid = pid };
+        if (store.GetValue(ref key, out var pv) != 0) return null;
+        try { return pv.vt == 31 /* VT_LPWSTR */ ? Marshal.PtrToStringUni(pv.p) : null; }
+        finally { PropVariantClear(ref pv); }
     }
 
     // ---- icons ---------------------------------------------------------
