@@ -374,10 +374,11 @@ namespace WinMorph.Shell
                 if (tabList.Count == 0) { tabList = null; return; }
                 if (tabList.Count > 1) Print(string.Join("   ", tabList.Take(30)), D);
             }
-            tabIndex = (tabIndex + 1) % tabList.Count;
-            input.Text = tabBase + tabList[tabIndex];
+            var list = tabList;                          // the text change below drops tabList
+            tabIndex = (tabIndex + 1) % list.Count;
+            input.Text = tabBase + list[tabIndex];
             input.CaretIndex = input.Text.Length;
-            tabList = new List<string>(tabList);
+            tabList = new List<string>(list);
         }
 
         private void Clear()

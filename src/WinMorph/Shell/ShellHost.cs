@@ -269,6 +269,7 @@ public sealed class ShellHost
             console.PreviewFill();
             var cc = (FrameworkElement)console.Content!;
             console.Content = null;
+            console.Close();                             // else the unshown window keeps the app alive
             cc.Width = Math.Min(1000.0, w * 0.62);
             cc.Height = h * 0.58;
             cc.HorizontalAlignment = HorizontalAlignment.Center;
@@ -282,6 +283,7 @@ public sealed class ShellHost
             var start = new StartMenu(t, new Rect(0, 0, 0, 0), Edge.Bottom);
             var mc = (FrameworkElement)start.Content!;
             start.Content = null;                        // move the tree out
+            start.Close();
             if (start.IsFullScreen)
             {
                 mc.Width = w; mc.Height = h;
@@ -533,7 +535,11 @@ public sealed class ShellHost
             if (Hacker && vk == 0x51 && W32.KeyDown(SHIFT))
             { // Win+Shift+Q: close the active window
                 swallowedDuringWin = true;
-                RunOnUi(() => W32.Close(W32.GetForegroundWindow()));
+                RunOnUi(() =>
+                {
+                    IntPtr fg = W32.GetForegroundWindow();
+                    if (tracker.Windows.Any(x => x.Hwnd == fg)) W32.Close(fg);
+                });
                 return true;
             }
             return false;
