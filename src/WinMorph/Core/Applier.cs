@@ -235,6 +235,8 @@ namespace WinMorph.Core
         /// off, which would otherwise replace it.</summary>
         public static void RecordWallpaper(Backup b)
         {
+            b.Reg(Desktop, "WallpaperStyle");       // before the picture: restored in this order
+            b.Reg(Desktop, "TileWallpaper");
             string cur = CurrentWallpaper();
             string themes = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Themes") + "\\";
             if (cur.StartsWith(themes, StringComparison.OrdinalIgnoreCase) && File.Exists(cur))
@@ -246,9 +248,9 @@ namespace WinMorph.Core
                 {
                     string f = Path.Combine(Backup.DataDir, "wallpaper-original" + ext);
                     File.Copy(cur, f, true);
-                    b.ValueOnly("WALL", f);
+                    b.Value("WALL", f);               // one copy serves the step too
                 }
-                if (b.Mirror != null && !b.Mirror.Has("VAL\tWALL"))
+                else if (b.Mirror != null && !b.Mirror.Has("VAL\tWALL"))
                 {
                     string f = StepExtra(b.Mirror, "wall" + ext);
                     File.Copy(cur, f, true);
@@ -256,8 +258,6 @@ namespace WinMorph.Core
                 }
             }
             else b.Value("WALL", cur);
-            b.Reg(Desktop, "WallpaperStyle");
-            b.Reg(Desktop, "TileWallpaper");
             b.Reg(Wallpapers, "BackgroundType");
             b.Reg(Spotlight, "EnabledState");
             using (var k = Reg.Open(Wallpapers, true)) k?.SetValue("BackgroundType", 0, RegistryValueKind.DWord);   // picture
