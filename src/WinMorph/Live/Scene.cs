@@ -53,7 +53,8 @@ namespace WinMorph.Live
             if (kind == "video" || kind == "image")
             {
                 string src = LiveView.Arg(id);
-                if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase) || File.Exists(src)) return new MediaScene(kind, src);
+                if (src.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return new MediaScene(kind, src);
+                if (File.Exists(src)) return new MediaScene(kind, Path.GetFullPath(src));   // the player wants a full path
                 id = kind == "video" ? "matrix" : "plexus";   // the same fallbacks as LiveView
             }
             switch (id)
