@@ -193,7 +193,7 @@ namespace WinMorph.Core
                 Broadcast(null);
                 SHChangeNotify(0x08000000 /* SHCNE_ASSOCCHANGED */, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
             }
-            if (reset) return result; // explorer is already running, settings are all back
+            if (reset) { if (cachedAutoHide != null) Applier.SetAutoHideRaw(cachedAutoHide == "1"); return result; } // explorer is already running, settings are all back
             if (restartExplorer && uiChanged) { RestartExplorer(); if (OpenShellRunning) { StopOpenShell(); StartOpenShell(); } }
             if (cachedAutoHide != null) Applier.SetAutoHideRaw(cachedAutoHide == "1"); // after explorer is back so it keeps the value
 
