@@ -244,14 +244,8 @@ namespace WinMorph.Shell
         {
             // Zeile mit denselben festen Spaltenbreiten wie die Spaltenköpfe
             var row = new DataTemplate(typeof(Entry));
-            var g = new FrameworkElementFactory(typeof(Grid));
+            var g = new FrameworkElementFactory(typeof(RowGrid));
             g.SetValue(HeightProperty, 22d);
-            foreach (var w in new GridLength[] { new GridLength(1, GridUnitType.Star), new GridLength(180), new GridLength(80), new GridLength(150) })
-            {
-                var c = new FrameworkElementFactory(typeof(ColumnDefinition));
-                c.SetValue(ColumnDefinition.WidthProperty, w);
-                g.AppendChild(c);
-            }
             var cell = new FrameworkElementFactory(typeof(StackPanel));
             cell.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             var ic = new FrameworkElementFactory(typeof(Image));
@@ -270,6 +264,12 @@ namespace WinMorph.Shell
             g.AppendChild(Text("Kind", 3, 0.62));
             row.VisualTree = g;
             return row;
+        }
+
+        /// <summary>Zeilen-Grid mit denselben Spalten wie die Spaltenköpfe.</summary>
+        private sealed class RowGrid : Grid
+        {
+            public RowGrid() { Columns(this); }
         }
 
         static FrameworkElementFactory Text(string path, int col, double opacity)
