@@ -158,7 +158,7 @@ namespace WinMorph.Core
 			if (power != null) return;
 			try
 			{
-				power = new HwndSource(new HwndSourceParameters("WinMorphPower") { ParentWindow = new IntPtr(-3), Width = 0, Height = 0 });
+				power = new HwndSource(new HwndSourceParameters("WinMorphPower") { ParentWindow = IntPtr.Zero, WindowStyle = 0, Width = 0, Height = 0 });
 				RegisterPowerSettingNotification(power.Handle, ref displayState, 0);
 				power.AddHook((IntPtr h, int msg, IntPtr w, IntPtr l, ref bool handled) =>
 				{
