@@ -66,7 +66,9 @@ namespace WinMorph.Shell
             try
             {
                 nint h = new WindowInteropHelper(w).Handle;
-                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(60, 30,
+                PresentationSource src = PresentationSource.FromVisual(w);
+                double scale = src == null ? 1 : src.CompositionTarget.TransformToDevice.M11;
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap((int) (60 * scale), (int) (30 * scale),
                            System.Drawing.Imaging.PixelFormat.Format32bppArgb))
                 {
                     using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
@@ -76,8 +78,6 @@ namespace WinMorph.Shell
                         g.ReleaseHdc(hdc);
                         if (!ok) return null;
                     }
-                    PresentationSource src = PresentationSource.FromVisual(w);
-                    double scale = src == null ? 1 : src.CompositionTarget.TransformToDevice.M11;
                     System.Drawing.Color left = bmp.GetPixel((int) (8 * scale), (int) (8 * scale));
                     System.Drawing.Color right = bmp.GetPixel((int) (32 * scale), (int) (8 * scale));
                     if (left.R > 200 && left.G < 60 && left.B < 60 && right.B > 200 && right.R < 60 && right.G < 60)
