@@ -166,13 +166,14 @@ namespace WinMorph.Shell
         {
             var t = new DataTemplate(typeof(Proc));
             var f = new FrameworkElementFactory(typeof(Grid));
-            foreach (var w in new[] { new GridLength(30), new GridLength(1, GridUnitType.Star),
-                new GridLength(90), new GridLength(110) })
+            f.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
             {
-                var col = new FrameworkElementFactory(typeof(ColumnDefinition));
-                col.SetValue(ColumnDefinition.WidthProperty, w);
-                f.AppendChild(col);
-            }
+                var g = (Grid)s;
+                if (g.ColumnDefinitions.Count > 0) return;
+                foreach (var w in new[] { new GridLength(30), new GridLength(1, GridUnitType.Star),
+                    new GridLength(90), new GridLength(110) })
+                    g.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
+            }));
             var icon = new FrameworkElementFactory(typeof(Image));
             icon.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding("Icon"));
             icon.SetValue(WidthProperty, 20.0);
