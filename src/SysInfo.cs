@@ -87,7 +87,7 @@ namespace WinMorph.Shell
         }
 
         /// <summary>"System Up Time" row: "5d 13h 02m".</summary>
-        public static TimeSpan Uptime => TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue);
+        public static TimeSpan Uptime => TimeSpan.FromMilliseconds(Environment.TickCount64);
 
         public static string UptimeText
         {
