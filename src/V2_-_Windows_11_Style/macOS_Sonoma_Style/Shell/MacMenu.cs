@@ -166,8 +166,11 @@ internal sealed class MacMenu : Window
         }
     }
 
+    bool chosen;
     void Choose(int i)
     {
+        if (chosen) return;
+        chosen = true;
         var it = rows[i].item;
         var row = rows[i].row;
         // Native blink: the chosen row blinks off before the menu disappears.
