@@ -99,6 +99,7 @@ namespace WinMorph.Live
             fps = scene.Fps;
             sw.Restart();
             last = 0;
+            timer?.Stop();
             timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000.0 / fps) };
             timer.Tick += (_, e) => Frame();
             if (!paused) timer.Start();
@@ -292,6 +293,7 @@ namespace WinMorph.Live
                     "load  " + Shell.SysInfo.Sparkline(Shell.SysInfo.CpuHistory.Skip(Math.Max(0, Shell.SysInfo.CpuHistory.Count - 28)));
             }
             Upd();
+            hudTimer?.Stop();
             hudTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, e) => { if (!paused) Upd(); }, Dispatcher);
             return wrap;
         }
