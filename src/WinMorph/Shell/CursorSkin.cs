@@ -30,6 +30,7 @@ internal static class CursorSkin
     {
         try
         {
+            Reset();
             if (t.Id == "win7")     Seven();
             else if (t.Id == "terminal") Hacker(t.Accent);
             else if (t.Id == "zen")      Zen();
