@@ -143,6 +143,7 @@ namespace WinMorph.Shell
             bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
             bool alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
             Key k = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (Keyboard.FocusedElement is TextBox box && box != path && box != filter) return;
             if (path.IsKeyboardFocused || filter.IsKeyboardFocused)
             {
                 if (k == Key.Escape)
