@@ -380,6 +380,7 @@ public sealed class ShellHost
         if (nativeHook != IntPtr.Zero) { W32.UnhookWinEvent(nativeHook); nativeHook = IntPtr.Zero; }
         keys?.Stop(); keys = null;
         LockGuard.Disarm();
+        RestoreSaverHandOver();
         HoverPreview.CloseNow();
         try { switcher?.Close(); } catch { }
         try { menu?.Close(); } catch { }
@@ -624,17 +625,39 @@ public sealed class ShellHost
 
     private static bool LockSaverReady => ShellActions.SaverReady();
 
+    private static bool saverHandedOver;
+    private static string? saverSecureBefore;
+
     private static void MakeSaverHandOver()
     {
         try
         {
-            if (Reg.Get(@"HKCU\Control Panel\Desktop", "ScreenSaverIsSecure") as string == "0") return;
+            var before = Reg.Get(@"HKCU\Control Panel\Desktop", "ScreenSaverIsSecure") as string;
+            if (before == "0") return;
             using (var k = Reg.Create(@"HKCU\Control Panel\Desktop")!)
             {
                 // Our own lock screen takes over from the saver.
                 k.SetValue("ScreenSaverIsSecure", "0");
             }
             Native.SystemParametersInfo(0x0077, 0, IntPtr.Zero, 3);
+            saverSecureBefore = before;
+            saverHandedOver = true;
+        }
+        catch { }
+    }
+
+    private static void RestoreSaverHandOver()
+    {
+        if (!saverHandedOver) return;
+        try
+        {
+            using (var k = Reg.Create(@"HKCU\Control Panel\Desktop")!)
+            {
+                if (saverSecureBefore is null) k.DeleteValue("ScreenSaverIsSecure", false);
+                else k.SetValue("ScreenSaverIsSecure", saverSecureBefore);
+            }
+            if (saverSecureBefore is not null) Native.SystemParametersInfo(0x0077, 1, IntPtr.Zero, 3);
+            saverHandedOver = false;
         }
         catch { }
     }
