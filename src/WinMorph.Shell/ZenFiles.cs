@@ -175,9 +175,7 @@ internal sealed class ZenFiles : ZenWindow
     static DataTemplate RowTemplate()
     {
         var tpl = new DataTemplate(typeof(Entry));
-        var grid = new FrameworkElementFactory(typeof(Grid));
-        foreach (var wd in new GridLength[] { new(30), new(1, GridUnitType.Star), new(150), new(90) })
-        { var c = new FrameworkElementFactory(typeof(ColumnDefinition)); c.SetValue(ColumnDefinition.WidthProperty, wd); grid.AppendChild(c); }
+        var grid = new FrameworkElementFactory(typeof(RowGrid));
 
         var icon = new FrameworkElementFactory(typeof(Image));
         icon.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding(nameof(Entry.Icon)));
@@ -190,6 +188,12 @@ internal sealed class ZenFiles : ZenWindow
         grid.AppendChild(Cell(nameof(Entry.Size), 3, ZenStyle.Ink2, HorizontalAlignment.Right));
         tpl.VisualTree = grid;
         return tpl;
+    }
+
+    /// <summary>Row grid with the same columns as the header.</summary>
+    sealed class RowGrid : Grid
+    {
+        public RowGrid() { Columns(this); }
     }
 
     internal static FrameworkElementFactory Cell(string path, int col, Color c, HorizontalAlignment al = HorizontalAlignment.Left)

@@ -206,12 +206,13 @@ internal sealed class MacTasks : MacWindow
         DataTemplate t = new(typeof(Proc));
         FrameworkElementFactory g = new(typeof(Grid));
         g.SetValue(HeightProperty, 20.0);
-        foreach ((_, _, GridLength w, _) in Cols)
+        GridLength[] widths = Cols.Select(c => c.Item3).ToArray();
+        g.AddHandler(LoadedEvent, new RoutedEventHandler((s, _) =>
         {
-            FrameworkElementFactory c = new(typeof(ColumnDefinition));
-            c.SetValue(ColumnDefinition.WidthProperty, w);
-            g.AppendChild(c);
-        }
+            Grid row = (Grid)s;
+            if (row.ColumnDefinitions.Count > 0) return;
+            foreach (GridLength w in widths) row.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
+        }));
         FrameworkElementFactory host = new(typeof(StackPanel));
         host.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         FrameworkElementFactory icon = new(typeof(Image));
