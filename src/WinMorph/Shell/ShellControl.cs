@@ -234,7 +234,7 @@ namespace WinMorph.Shell
                 double ms = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalMilliseconds;
                 string file = System.IO.Path.Combine(Backup.DataDir, "shell-start.log");
                 var lines = System.IO.File.Exists(file) ? System.IO.File.ReadAllLines(file).ToList() : new List<string>();
-                lines.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + Math.Round(ms) + " ms  uptime " + Math.Round(Environment.TickCount / 1000.0) + " s");
+                lines.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + Math.Round(ms) + " ms  uptime " + Math.Round(Environment.TickCount64 / 1000.0) + " s");
                 System.IO.File.WriteAllLines(file, lines.Skip(System.Math.Max(0, lines.Count - 20)));
             }
             catch { }
