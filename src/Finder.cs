@@ -153,8 +153,8 @@ namespace WinMorph.Shell
             // Spaltenköpfe wie im Mac-Finder: Name, Änderungsdatum, Größe, Art
             heads = new Grid { Margin = new Thickness(18, 0, 18, 0), Height = 26 };
             Columns(heads);
-            Ach("Name", "name", 0, HorizontalAlignment.Left);
-            Ach(L("Änderungsdatum", "Date Modified"), "time", 1); Ach(L("Größe", "Size"), "size", 2, HorizontalAlignment.Right); Ach(L("Art", "Kind"), "kind", 3);
+            ColumnHead("Name", "name", 0, HorizontalAlignment.Left);
+            ColumnHead(L("Änderungsdatum", "Date Modified"), "time", 1); ColumnHead(L("Größe", "Size"), "size", 2, HorizontalAlignment.Right); ColumnHead(L("Art", "Kind"), "kind", 3);
             var listWrap = new DockPanel { Margin = new Thickness(0) };
             var headRow = new Border { Child = heads, BorderBrush = Ui.B(MacStyle.Line), BorderThickness = new Thickness(0, 0, 0, 0.6) };
             DockPanel.SetDock(headRow, Dock.Top);
@@ -211,7 +211,7 @@ namespace WinMorph.Shell
         static readonly Dictionary<string, ImageSource> iconCache = new Dictionary<string, ImageSource>(StringComparer.OrdinalIgnoreCase);
 
         // -- Ansicht: Symbole oder Liste auf derselben Datenquelle ---------------------------------
-        void Ach(string text, string key, int col, HorizontalAlignment al = HorizontalAlignment.Left)
+        void ColumnHead(string text, string key, int col, HorizontalAlignment al = HorizontalAlignment.Left)
         {
             var h = MacStyle.Text(text, 11.5, MacStyle.Secondary, FontWeights.SemiBold);
             h.HorizontalAlignment = al;

@@ -42,7 +42,7 @@ namespace WinMorph.Shell
 
         protected override void OnRender(DrawingContext dc)
         {
-            Pen Stroke(Brush bg, double bk) => new Pen(bg, bk)
+            Pen Stroke(Brush brush, double thickness) => new Pen(brush, thickness)
             {
                 StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round
             };
@@ -184,9 +184,9 @@ namespace WinMorph.Shell
                         dc.DrawRoundedRectangle(ink, null,
                             new Rect(w * 0.88, h * 0.4, w * 0.08, h * 0.2), 1, 1);
                         double fill = (body.Width - 4) * Math.Max(6, Level) / 100;
-                        var fillBrush = Level <= 15 && !Charging ? ZenStyle.Momiji
+                        var fillColor = Level <= 15 && !Charging ? ZenStyle.Momiji
                                       : Charging ? ZenStyle.Moss : this.ink;   // tray colour otherwise
-                        dc.DrawRoundedRectangle(Ui.B(fillBrush), null,
+                        dc.DrawRoundedRectangle(Ui.B(fillColor), null,
                             new Rect(body.Left + 2, body.Top + 2, fill, body.Height - 4), 2, 2);
                     }
                     break;

@@ -210,9 +210,8 @@ namespace WinMorph.Shell
         {
             eatWakeText = false;
             var k = e.Key == Key.System ? e.SystemKey : e.Key;
-            bool router = (k >= Key.D0 && k <= Key.D9) || (k >= Key.NumPad0 && k <= Key.Divide)
+            bool printable = (k >= Key.D0 && k <= Key.D9) || (k >= Key.NumPad0 && k <= Key.Divide)
                        || (k >= Key.A && k <= Key.Z) || k == Key.Space || (k >= Key.Oem1 && k <= Key.OemBackslash);
-            bool printable = router;
             // Nicht druckbare Tasten und Systemtasten nie an das Fenster.
             if (!printable || e.Key == Key.System) e.Handled = true;
             // während verifiziert wird kommt nichts durch und nichts geht verloren
@@ -225,7 +224,7 @@ namespace WinMorph.Shell
                 if (Ignore.Contains(k) && k != Key.L) return;
                 if (k == Key.L && (DateTime.Now - shownAt).TotalSeconds < 2) return; // L erst nach zwei Sekunden
                 auth.Begin();
-                eatWakeText = router && !auth.AlwaysOpen; // die Taste, die wach macht, weckt, der Keypress noch nicht
+                eatWakeText = printable && !auth.AlwaysOpen; // die Taste, die wach macht, weckt, der Keypress noch nicht
                 if (k == Key.F1) Hello();
                 if (k == Key.F2) RealLock();
                 if (k == Key.Return && auth.AlwaysOpen) Verify();

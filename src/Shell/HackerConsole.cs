@@ -433,12 +433,12 @@ namespace WinMorph.Shell
             Cmd cmd = cmds.FirstOrDefault(c => c.Name == name || (c.Alias ?? new string[0]).Contains(name));
             if (cmd != null) { cmd.Run(arg); return; }
             // no command with that name: if it's an installed app (or the start of one you typed), launch it
-            var handled = Intents.Match(line).FirstOrDefault();
-            if (handled != null && (handled.Name.Equals(line, StringComparison.CurrentCultureIgnoreCase) ||
-                handled.Name.StartsWith(line, StringComparison.CurrentCultureIgnoreCase)))
+            var match = Intents.Match(line).FirstOrDefault();
+            if (match != null && (match.Name.Equals(line, StringComparison.CurrentCultureIgnoreCase) ||
+                match.Name.StartsWith(line, StringComparison.CurrentCultureIgnoreCase)))
             {
-                Print("→ " + L("starte ", "starting ") + handled.Name, D);
-                handled.Start();
+                Print("→ " + L("starte ", "starting ") + match.Name, D);
+                match.Start();
                 SafeHide();
                 return;
             }

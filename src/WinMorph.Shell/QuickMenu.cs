@@ -106,10 +106,10 @@ namespace WinMorph.Shell
             item(L("WinMorph (Looks wechseln)", "WinMorph (change look)"), ShellActions.WinMorphApp);
             item(L("Original-Windows wiederherstellen", "Restore original Windows"), ShellActions.Restore);
 
-            UIElement zenRoot;
+            UIElement root;
             if (zen)
             {
-                zenRoot = new Border
+                root = new Border
                 {
                     Child = ZenStyle.Pane(sp, 20, 175, true),
                     Padding = new Thickness(18, 12, 18, 24)
@@ -117,7 +117,7 @@ namespace WinMorph.Shell
             }
             else
             {
-                zenRoot = new Border
+                root = new Border
                 {
                     Child = sp, Background = Ui.B(bg),
                     CornerRadius = new CornerRadius(Math.Min(10, t.MenuRadius + 4)),
@@ -126,7 +126,7 @@ namespace WinMorph.Shell
                     Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = .4 }
                 };
             }
-            Content = zenRoot;
+            Content = root;
 
             Loaded += (s, e) =>
             {

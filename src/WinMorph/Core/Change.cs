@@ -44,14 +44,14 @@ namespace WinMorph.Core
         {
             var list = new List<Change>();
             var preset = ShellControl.CurrentPreset;
-            var olook = Presets.Find(preset ?? "")?.Name ?? preset;
+            var lookName = Presets.Find(preset ?? "")?.Name ?? preset;
 
             bool taskbarTaken = ShellControl.TaskbarTaken || ShellControl.NativeHidden;
             list.Add(new Change
             {
                 Group = "shell", Title = L("Windows-Taskleiste", "Windows taskbar"), Active = taskbarTaken,
                 Before = L("sichtbar", "visible"),
-                Now = taskbarTaken ? L("ausgeblendet, ersetzt durch ", "hidden, replaced by ") + (olook ?? "WinMorph")
+                Now = taskbarTaken ? L("ausgeblendet, ersetzt durch ", "hidden, replaced by ") + (lookName ?? "WinMorph")
                                    : L("sichtbar", "visible"),
             });
             bool lockOn = LockGuard.Armed;
@@ -67,7 +67,7 @@ namespace WinMorph.Core
             {
                 Group = "shell", Title = L("Fensterrahmen", "Window frames"), Active = frames,
                 Before = L("Windows-Farben", "Windows colours"),
-                Now = frames ? L("Titelleisten im Stil von ", "title bars styled as ") + olook
+                Now = frames ? L("Titelleisten im Stil von ", "title bars styled as ") + lookName
                              : L("Windows-Farben", "Windows colours"),
             });
             // Cursors switch with every look (CursorSkin.Apply ships a scheme for each).
@@ -81,7 +81,7 @@ namespace WinMorph.Core
                         ? L("Aero-Zeiger (nur solange der Look läuft)", "Aero pointers (only while the look runs)")
                         : preset == "terminal"
                         ? L("Hacker-Zeiger (nur solange der Look läuft)", "hacker pointers (only while the look runs)")
-                        : L("Zeiger im Stil von " + olook + " (nur solange der Look läuft)", "pointers styled as " + olook + " (only while the look runs)"))
+                        : L("Zeiger im Stil von " + lookName + " (nur solange der Look läuft)", "pointers styled as " + lookName + " (only while the look runs)"))
                     : L("dein Zeigerschema", "your pointer scheme"),
             });
             bool auto = Autostart.Exists;
@@ -99,15 +99,15 @@ namespace WinMorph.Core
             int oldLeft = 0, oldOn = 0;
             foreach (var kv in b.Entries)
             {
-                var p5 = kv.Key.Split('\t');
+                var parts = kv.Key.Split('\t');
                 bool active;
-                try { active = IsActive(p5, kv.Value); } catch { active = false; }
-                var c = Describe(p5, olook);
+                try { active = IsActive(parts, kv.Value); } catch { active = false; }
+                var c = Describe(parts, lookName);
                 if (c == null)
                 {
                     // The wallpaper and lock screen values (WALL / LOCKIMG)
                     // get their own rows below and are not counted here.
-                    bool currentStep = p5[0] == "VAL" && (p5[1] == "WALL" || p5[1] == "LOCKIMG");
+                    bool currentStep = parts[0] == "VAL" && (parts[1] == "WALL" || parts[1] == "LOCKIMG");
                     if (!currentStep)
                     {
                         oldLeft++;

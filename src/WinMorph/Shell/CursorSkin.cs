@@ -181,13 +181,13 @@ internal static class CursorSkin
     static DrawingGroup Ring(Color g, bool withArrow)
     {
         var parts = new System.Collections.Generic.List<Drawing>();
-        double r1 = withArrow ? 22 : 16, r2 = withArrow ? 22 : 16;
+        double cx = withArrow ? 22 : 16, cy = withArrow ? 22 : 16;
         double off = withArrow ? 7 : 10;
-        parts.Add(new GeometryDrawing(Black, null, new EllipseGeometry(new Point(r1, r2), off + 3, off + 3)));
-        parts.Add(new GeometryDrawing(null, Line(Color.FromArgb(110, g.R, g.G, g.B), 2.6), new EllipseGeometry(new Point(r1, r2), off, off)));
+        parts.Add(new GeometryDrawing(Black, null, new EllipseGeometry(new Point(cx, cy), off + 3, off + 3)));
+        parts.Add(new GeometryDrawing(null, Line(Color.FromArgb(110, g.R, g.G, g.B), 2.6), new EllipseGeometry(new Point(cx, cy), off, off)));
         var arc = new PathGeometry();
-        var fig = new PathFigure { StartPoint = new Point(r1, r2 - off) };
-        fig.Segments.Add(new ArcSegment(new Point(r1 - off, r2), new Size(off, off), 0, true, SweepDirection.Clockwise, true));
+        var fig = new PathFigure { StartPoint = new Point(cx, cy - off) };
+        fig.Segments.Add(new ArcSegment(new Point(cx - off, cy), new Size(off, off), 0, true, SweepDirection.Clockwise, true));
         arc.Figures.Add(fig);
         parts.Add(new GeometryDrawing(null, Line(g, 2.6), arc));
         var content = new System.Collections.Generic.List<Drawing>();

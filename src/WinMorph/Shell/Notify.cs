@@ -13,7 +13,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using WinMorph.Core;
-using WithWin = System.Windows.Window;
 
 
 namespace WinMorph.Shell
@@ -29,7 +28,7 @@ namespace WinMorph.Shell
             public string App, Title, Body, Aumid;
         }
 
-        static readonly List<WithWin> shown = new();
+        static readonly List<Window> shown = new();
 
         static ShellTheme theme;
 

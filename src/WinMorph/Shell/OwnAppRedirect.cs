@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using Win = System.Windows.Interop.WindowInteropHelper;
-using Ev = System.Windows.Threading.DispatcherTimer;
 
 namespace WinMorph.Shell
 {
@@ -58,7 +57,7 @@ namespace WinMorph.Shell
             busy.Add(hwnd);
             W32.ShowWindow(hwnd, W32.SW_HIDE);
             int tries = 0;
-            var tm = new Ev { Interval = TimeSpan.FromMilliseconds(60) };
+            var tm = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
             tm.Tick += (_, _) =>
             {
                 string path = FolderOf(hwnd);

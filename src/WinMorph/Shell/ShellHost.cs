@@ -2210,11 +2210,11 @@ public sealed class ShellHost
     private static void Bounce(TranslateTransform lift)
     {
         var anim = new DoubleAnimationUsingKeyFrames();
-        double prev = -20.52;
+        double peak = -20.52;
         double t = 0;
         for (int k = 0; k < 3; k++) // three bounces, like launching an app
         {
-            anim.KeyFrames.Add(new EasingDoubleKeyFrame(prev,
+            anim.KeyFrames.Add(new EasingDoubleKeyFrame(peak,
                 KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(t + 210)),
                 new QuadraticEase { EasingMode = EasingMode.EaseOut }));
             anim.KeyFrames.Add(new EasingDoubleKeyFrame(0,

@@ -142,11 +142,11 @@ public sealed class WindowTracker : IDisposable
             if (ownAs.TryGetValue(h, out string? stands)) identity[h] = (stands, null);
             if (!identity.TryGetValue(h, out var id))
             {
-                string? eh = W32.ProcessPath(h, out uint pid);
+                string? exePath = W32.ProcessPath(h, out uint pid);
                 string? aumid = W32.AppId(h);
                 // A frame host without an app id says nothing about the app; don't record it as the path.
-                if (eh != null && eh.EndsWith("ApplicationFrameHost.exe", StringComparison.OrdinalIgnoreCase) && aumid == null) eh = null;
-                identity[h] = id = (eh, aumid);
+                if (exePath != null && exePath.EndsWith("ApplicationFrameHost.exe", StringComparison.OrdinalIgnoreCase) && aumid == null) exePath = null;
+                identity[h] = id = (exePath, aumid);
             }
             info.ExePath = id.ExePath;
             info.AppId = id.AppId;

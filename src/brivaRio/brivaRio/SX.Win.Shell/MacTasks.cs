@@ -262,7 +262,7 @@ internal sealed class MacTasks : MacWindow
         while (memHist.Count > 90) memHist.Dequeue();
         // Fenster-Zuordnung vorab: je PID das erste gefundene Fenster
         Dictionary<int, nint> winOf = [];
-        try { foreach (WinInfo w in ShellActions.Windows?.Invoke() ?? []) { W32.GetWindowThreadProcessId(w.Hwnd, out uint pdid); if (!winOf.ContainsKey((int)pdid)) winOf[(int)pdid] = w.Hwnd; } } catch { }
+        try { foreach (WinInfo w in ShellActions.Windows?.Invoke() ?? []) { W32.GetWindowThreadProcessId(w.Hwnd, out uint pid); if (!winOf.ContainsKey((int)pid)) winOf[(int)pid] = w.Hwnd; } } catch { }
         Task.Run(() =>
         {
             DateTime now = DateTime.Now;
@@ -342,24 +342,24 @@ internal sealed class MacTasks : MacWindow
         if (memTab)
         {
             SysStats.MemTotals(out ulong total, out ulong avail);
-            adj(stats, L("Physischer Speicher:", "Physical Memory:"), (total / 1_073_741_824d).ToString("0.00", c) + " GB");
-            adj(stats, L("Belegter Speicher:", "Memory Used:"), ((total - avail) / 1_073_741_824d).ToString("0.00", c) + " GB");
-            adj(stats, L("Verfügbar:", "Available:"), (avail / 1_073_741_824d).ToString("0.00", c) + " GB");
+            StatRow(stats, L("Physischer Speicher:", "Physical Memory:"), (total / 1_073_741_824d).ToString("0.00", c) + " GB");
+            StatRow(stats, L("Belegter Speicher:", "Memory Used:"), ((total - avail) / 1_073_741_824d).ToString("0.00", c) + " GB");
+            StatRow(stats, L("Verfügbar:", "Available:"), (avail / 1_073_741_824d).ToString("0.00", c) + " GB");
         }
         else
         {
-            adj(stats, "System:", sys.ToString("0.00", c) + " %", SysRed);
-            adj(stats, L("Benutzer:", "User:"), user.ToString("0.00", c) + " %", UserBlue);
-            adj(stats, L("Inaktiv:", "Idle:"), Math.Max(0, 100 - sys - user).ToString("0.00", c) + " %");
+            StatRow(stats, "System:", sys.ToString("0.00", c) + " %", SysRed);
+            StatRow(stats, L("Benutzer:", "User:"), user.ToString("0.00", c) + " %", UserBlue);
+            StatRow(stats, L("Inaktiv:", "Idle:"), Math.Max(0, 100 - sys - user).ToString("0.00", c) + " %");
         }
-        adj(counts, "Threads:", lastProcs.Sum(p => p.ThreadsV).ToString("N0", c));
-        adj(counts, L("Prozesse:", "Processes:"), lastProcs.Count.ToString("N0", c));
+        StatRow(counts, "Threads:", lastProcs.Sum(p => p.ThreadsV).ToString("N0", c));
+        StatRow(counts, L("Prozesse:", "Processes:"), lastProcs.Count.ToString("N0", c));
     }
 
     private static readonly Color SysRed = Ui.C(0xE0443E);
     private static readonly Color UserBlue = Ui.C(0x2F7CF6);
 
-    internal static void adj(StackPanel to, string k, string v, Color? c = null)
+    internal static void StatRow(StackPanel to, string k, string v, Color? c = null)
     {
         DockPanel row = new() { Margin = new Thickness(0, 1, 0, 1) };
         TextBlock vt = MacStyle.Text(v, 12, MacStyle.Label);
