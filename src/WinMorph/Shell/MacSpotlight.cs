@@ -415,7 +415,7 @@ namespace WinMorph.Shell
             grid.Visibility = Visibility.Visible;
             grid.Children.Clear();
             rows.Clear();
-            var apps = (f.Length == 0 ? AppCatalog.Apps.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase) : (IEnumerable<AppEntry>)Intents.Match(f)).ToList();
+            var apps = (f.Length == 0 ? AppCatalog.Apps.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase) : Intents.Match(f)).ToList();
             gridCols = 7;
             foreach (var a in apps)
             {

@@ -483,7 +483,7 @@ public sealed class ShellHost
         {
             swallowedDuringWin = true;
             otherKey = true;
-            RunOnUi((Action)ShellActions.Lock);
+            RunOnUi(ShellActions.Lock);
             return true;
         }
         if (down && winDown)
@@ -853,7 +853,7 @@ public sealed class ShellHost
             dock.Children.Add(ql);
         }
         var tasks = t.Btn == BtnStyle.Pill ? DockItems(Orientation.Horizontal, t.DockIcon * 0.72)
-            : (FrameworkElement)TaskButtons();
+            : TaskButtons();
         if (t.CenterTasks) tasks.HorizontalAlignment = HorizontalAlignment.Center;
         dock.Children.Add(tasks);
         var bg = t.BarBg;

@@ -138,8 +138,7 @@ namespace WinMorph.Live
                 l.Head[c] = nh;
                 if (l.Head[c] > l.Rows + R.Next(0, l.Rows)) { l.Head[c] = -R.Next(0, l.Rows / 2 + 1); l.Speed[c] = Speed() * l.Pace; }
             }
-            int scary = l.Cols / 3;
-            for (int q = 0; q < scary; q++)
+            for (int q = 0; q < l.Cols / 3; q++)
             {
                 int c = R.Next(l.Cols); int row = (int)l.Head[c] - R.Next(2, 20);
                 if (row >= 0 && row < l.Rows)
