@@ -623,7 +623,7 @@ namespace WinMorph.Shell
                 string[] files = Clipboard.GetFileDropList().Cast<string>().ToArray();
                 bool move = Clipboard.GetData("Preferred DropEffect") is MemoryStream ms && ms.Length >= 4
                             && (new BinaryReader(ms).ReadInt32() & 2) != 0;
-                System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? 1u : 2u, files, target, 72))
+                System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? HackerFiles.FO_MOVE : HackerFiles.FO_COPY, files, target, HackerFiles.FOF_RENAMEONCOLLISION | HackerFiles.FOF_ALLOWUNDO))
                     .ContinueWith(_ => { if (move) { try { Clipboard.Clear(); } catch { } } done?.Invoke(); },
                         System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
             }
@@ -818,7 +818,7 @@ namespace WinMorph.Shell
                 bool move = Clipboard.GetData("Preferred DropEffect") is MemoryStream ms && ms.Length >= 4
                             && (new BinaryReader(ms).ReadInt32() & 2) != 0;
                 string target = dir;
-                System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? 1u : 2u, files, target, 72))
+                System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? HackerFiles.FO_MOVE : HackerFiles.FO_COPY, files, target, HackerFiles.FOF_RENAMEONCOLLISION | HackerFiles.FOF_ALLOWUNDO))
                     .ContinueWith(_ => { if (move) Clipboard.Clear(); Load(); },
                         System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
             }
@@ -829,7 +829,7 @@ namespace WinMorph.Shell
         {
             var sel = Sel;
             if (sel.Count == 0 || string.IsNullOrEmpty(dir) || dir == Trash) return;
-            System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(3, sel.Select(x => x.Path).ToArray(), null, (ushort)(permanent ? 0 : 80)))
+            System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(HackerFiles.FO_DELETE, sel.Select(x => x.Path).ToArray(), null, permanent ? (ushort)0 : (ushort)(HackerFiles.FOF_ALLOWUNDO | HackerFiles.FOF_NOCONFIRMATION)))
                 .ContinueWith(_ => Load(),
                 System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }

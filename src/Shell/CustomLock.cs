@@ -148,7 +148,7 @@ namespace WinMorph.Shell
             // Alle 400 ms wieder ganz nach oben (HWND_TOPMOST), außer während Hello.
             topmost = new DispatcherTimer(TimeSpan.FromMilliseconds(400), DispatcherPriority.Normal,
                 (_, __) => { if (helloBusy) return; // nie während ein Hello-Dialog offen steht
-                    foreach (var h in handles) W32.SetWindowPos(h, (IntPtr)(-1), 0, 0, 0, 0, 0x13); }, Dispatcher.CurrentDispatcher);
+                    foreach (var h in handles) W32.SetWindowPos(h, W32.HWND_TOPMOST, 0, 0, 0, 0, 0x13); }, Dispatcher.CurrentDispatcher);
             // Alle 250 ms Eingabedesktop und Vordergrundfenster prüfen.
             guard = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Normal,
                 (_, __) => Guard(), Dispatcher.CurrentDispatcher);

@@ -155,8 +155,8 @@ namespace WinMorph.Shell
             SourceInitialized += (_, __) =>
             {
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
-                int on = 1;
-                W32.DwmSetWindowAttribute(hwnd, 33, ref on, 4);
+                int on = W32.DWMWCP_DONOTROUND;
+                W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref on, 4);
             };
             new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
                 (_, __) => { if (IsVisible) clock.Text = DateTime.Now.ToString("HH:mm:ss"); }, Dispatcher);

@@ -90,8 +90,8 @@ namespace WinMorph.Shell
             {
                 // keine abgerundeten ecken
                 var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                int c = 1;
-                W32.DwmSetWindowAttribute(h, 33, ref c, 4);
+                int c = W32.DWMWCP_DONOTROUND;
+                W32.DwmSetWindowAttribute(h, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref c, 4);
             };
             Loaded += (_, _) =>
             {

@@ -38,7 +38,7 @@ internal abstract class HackerWindow : Window
             int dark = 1, round = 1, capGrey = 0x0A0A0A, capRgb = G.B << 16 | G.G << 8 | G.R;
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, 4);
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_CAPTION_COLOR, ref capGrey, 4);
-            W32.DwmSetWindowAttribute(hwnd, 36, ref capRgb, 4);   // DWMWA_TEXT_COLOR
+            W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_TEXT_COLOR, ref capRgb, 4);
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref round, 4);
         };
         Closed += (_, _) =>

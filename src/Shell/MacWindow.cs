@@ -70,11 +70,11 @@ abstract class MacWindow : Window
         int c = 0xFFFFFF;             // caption = window white
         int text = 0x1F1D1D;          // dark caption text
         int border = 0xCCC9C9;        // light grey border
-        int round = 2;                // DWMWCP_ROUND
-        W32.DwmSetWindowAttribute(h, 35, ref c, 4);     // DWMWA_CAPTION_COLOR
-        W32.DwmSetWindowAttribute(h, 36, ref text, 4);  // DWMWA_TEXT_COLOR
-        W32.DwmSetWindowAttribute(h, 34, ref border, 4); // DWMWA_BORDER_COLOR
-        W32.DwmSetWindowAttribute(h, 33, ref round, 4); // DWMWA_WINDOW_CORNER_PREFERENCE
+        int round = W32.DWMWCP_ROUND;
+        W32.DwmSetWindowAttribute(h, W32.DWMWA_CAPTION_COLOR, ref c, 4);
+        W32.DwmSetWindowAttribute(h, W32.DWMWA_TEXT_COLOR, ref text, 4);
+        W32.DwmSetWindowAttribute(h, W32.DWMWA_BORDER_COLOR, ref border, 4);
+        W32.DwmSetWindowAttribute(h, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref round, 4);
     }
 
     protected static T Single<T>(ref T current, Func<T> make) where T : Window

@@ -63,9 +63,9 @@ namespace WinMorph.Shell
                 int cap = fr.Caption.B << 16 | fr.Caption.G << 8 | fr.Caption.R;
                 int text = 0;
                 int border = fr.Border.B << 16 | fr.Border.G << 8 | fr.Border.R;
-                W32.DwmSetWindowAttribute(hwnd, 35, ref cap, 4);    // caption color
-                W32.DwmSetWindowAttribute(hwnd, 36, ref text, 4);   // caption text
-                W32.DwmSetWindowAttribute(hwnd, 34, ref border, 4); // border color
+                W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_CAPTION_COLOR, ref cap, 4);
+                W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_TEXT_COLOR, ref text, 4);
+                W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_BORDER_COLOR, ref border, 4);
             };
             Closed += (s, e) => WindowTracker.OwnApps.Remove(hwnd);
             RenderGuard.Watch(this);

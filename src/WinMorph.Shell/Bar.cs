@@ -134,7 +134,7 @@ namespace WinMorph.Shell
                 var h = new WindowInteropHelper(this).Handle;
                 var ex = W32.GetWindowLong(h, W32.GWL_EXSTYLE);
                 SetWindowLong(h, W32.GWL_EXSTYLE, ex | W32.WS_EX_TOOLWINDOW | W32.WS_EX_NOACTIVATE);
-                int sq = !term && !(t.Frame?.Square ?? false) ? 2 : 1;
+                int sq = !term && !(t.Frame?.Square ?? false) ? W32.DWMWCP_ROUND : W32.DWMWCP_DONOTROUND;
                 W32.DwmSetWindowAttribute(h, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref sq, sizeof(int));
             };
             Loaded += (s, e) =>

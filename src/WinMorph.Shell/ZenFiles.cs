@@ -569,7 +569,7 @@ internal sealed class ZenFiles : ZenWindow
             bool move = mode is { Length: >= 4 } && (new BinaryReader(mode).ReadInt32() & 2) != 0;
             var to = dir!;
             // On a worker, so a long copy does not block the window.
-            System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? 1u : 2u, from, to, 0x48)).ContinueWith(_ =>
+            System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(move ? HackerFiles.FO_MOVE : HackerFiles.FO_COPY, from, to, HackerFiles.FOF_RENAMEONCOLLISION | HackerFiles.FOF_ALLOWUNDO)).ContinueWith(_ =>
             {
                 if (move) Clipboard.Clear();
                 Load();
@@ -583,7 +583,7 @@ internal sealed class ZenFiles : ZenWindow
         var sel = Sel;
         if (sel.Count == 0 || string.IsNullOrEmpty(dir)) return;
         var paths = sel.Select(x => x.Path).ToArray();
-        System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(3, paths, null, (ushort)(permanent ? 0 : 0x50)))
+        System.Threading.Tasks.Task.Run(() => HackerFiles.FileOp(HackerFiles.FO_DELETE, paths, null, permanent ? (ushort)0 : (ushort)(HackerFiles.FOF_ALLOWUNDO | HackerFiles.FOF_NOCONFIRMATION)))
             .ContinueWith(_ => Load(), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
     }
 

@@ -1456,8 +1456,8 @@ namespace WinMorph
             {
                 var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 int dark = 0, cap = 0x00F2EEEC;   // helle Titelleiste in Papierfarbe
-                Native.DwmSetWindowAttribute(hwnd, 20, ref dark, 4);
-                Native.DwmSetWindowAttribute(hwnd, 35, ref cap, 4);
+                Native.DwmSetWindowAttribute(hwnd, W32.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, 4);
+                Native.DwmSetWindowAttribute(hwnd, W32.DWMWA_CAPTION_COLOR, ref cap, 4);
             }
             catch { }
         }

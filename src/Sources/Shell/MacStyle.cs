@@ -223,7 +223,7 @@ namespace WinMorph.Shell
                 try
                 {
                     var o = g.PointToScreen(new Point(0, 0));
-                    var mon = W32.Monitor(W32.MonitorFromPoint(new W32.POINT { X = (int)o.X + 2, Y = (int)o.Y + 2 }, 2), out double scale);
+                    var mon = W32.Monitor(W32.MonitorFromPoint(new W32.POINT { X = (int)o.X + 2, Y = (int)o.Y + 2 }, W32.MONITOR_DEFAULTTONEAREST), out double scale);
                     double mw = mon.rcMonitor.Right - mon.rcMonitor.Left, mh = mon.rcMonitor.Bottom - mon.rcMonitor.Top;
                     double vw = Math.Min(1, g.ActualWidth * scale / mw), vh = Math.Min(1, g.ActualHeight * scale / mh);
                     brush.Viewbox = new Rect(Math.Max(0, Math.Min(1 - vw, (o.X - mon.rcMonitor.Left) / mw)),
@@ -902,8 +902,7 @@ namespace WinMorph.Shell
             w.SourceInitialized += (s, e) =>
             {
                 var h = new WindowInteropHelper(w).Handle;
-                // GWL_EXSTYLE, WS_EX_TOOLWINDOW
-                W32.SetWindowLong(h, -20, W32.GetWindowLong(h, -20) | 0x80);
+                W32.SetWindowLong(h, W32.GWL_EXSTYLE, W32.GetWindowLong(h, W32.GWL_EXSTYLE) | W32.WS_EX_TOOLWINDOW);
             };
         }
 

@@ -130,7 +130,7 @@ namespace WinMorph.Shell
             w.SourceInitialized += (_, _) =>
             {
                 var hw = new WindowInteropHelper(w).Handle;
-                W32.SetWindowLong(hw, W32.GWL_EXSTYLE, W32.GetWindowLong(hw, W32.GWL_EXSTYLE) | 0x80 | 0x08000000);
+                W32.SetWindowLong(hw, W32.GWL_EXSTYLE, W32.GetWindowLong(hw, W32.GWL_EXSTYLE) | W32.WS_EX_TOOLWINDOW | W32.WS_EX_NOACTIVATE);
             };
             RenderGuard.Watch(w);
             int maxShown = t.Id == "win7" ? 1 : MaxShown;
@@ -184,8 +184,8 @@ namespace WinMorph.Shell
             };
             w.SourceInitialized += (_, _) =>
             {
-                int corner = 1;   // DWMWCP_DONOTROUND for DWMWA_WINDOW_CORNER_PREFERENCE (33); Win11, ignored elsewhere
-                W32.DwmSetWindowAttribute(new WindowInteropHelper(w).Handle, 33, ref corner, 4);
+                int corner = W32.DWMWCP_DONOTROUND;   // Win11, ignored elsewhere
+                W32.DwmSetWindowAttribute(new WindowInteropHelper(w).Handle, W32.DWMWA_WINDOW_CORNER_PREFERENCE, ref corner, 4);
             };
             return w;
         }

@@ -99,7 +99,7 @@ namespace WinMorph.Shell
         internal static void HideNative()
         {
             foreach (IntPtr bar in NativeBars())
-                if (W32.IsWindowVisible(bar)) W32.ShowWindow(bar, 0);
+                if (W32.IsWindowVisible(bar)) W32.ShowWindow(bar, W32.SW_HIDE);
         }
 
         internal static void ShowNative()

@@ -89,9 +89,9 @@ public sealed class ShellHost
             if (idObject != 0 || peek || hwnd == IntPtr.Zero) return;
             var cls = W32.ClassOf(hwnd);
             if (cls is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd")
-                W32.ShowWindow(hwnd, 0);
+                W32.ShowWindow(hwnd, W32.SW_HIDE);
         };
-        nativeHook = W32.SetWinEventHook(0x8002, 0x8002, IntPtr.Zero, nativeShow, 0, 0, 0); // SHOW
+        nativeHook = W32.SetWinEventHook(W32.EVENT_OBJECT_SHOW, W32.EVENT_OBJECT_SHOW, IntPtr.Zero, nativeShow, 0, 0, W32.WINEVENT_OUTOFCONTEXT);
         Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
         foreach (var r in refreshers) r();
         foreach (var c in clockUpdaters) c();

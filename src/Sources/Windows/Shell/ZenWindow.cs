@@ -45,7 +45,7 @@ abstract class ZenWindow : Window {
             int cap = fc.Caption.B << 16 | fc.Caption.G << 8 | fc.Caption.R;
             int txt = fc.Text.B << 16 | fc.Text.G << 8 | fc.Text.R;
             int bor = fc.Border.B << 16 | fc.Border.G << 8 | fc.Border.R;
-            int round = 2;
+            int round = W32.DWMWCP_ROUND;
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_CAPTION_COLOR, ref cap, 4);
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_TEXT_COLOR, ref txt, 4);
             W32.DwmSetWindowAttribute(hwnd, W32.DWMWA_BORDER_COLOR, ref bor, 4);

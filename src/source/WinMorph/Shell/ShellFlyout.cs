@@ -77,7 +77,7 @@ namespace WinMorph.Shell
             SourceInitialized += (s, e) =>
             {
                 var h = new WindowInteropHelper(this).Handle;
-                W32.SetWindowLong(h, -20, W32.GetWindowLong(h, -20) | 0x80);
+                W32.SetWindowLong(h, W32.GWL_EXSTYLE, W32.GetWindowLong(h, W32.GWL_EXSTYLE) | W32.WS_EX_TOOLWINDOW);
             };
 
             switch (kind)

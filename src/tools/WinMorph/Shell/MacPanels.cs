@@ -844,7 +844,7 @@ static partial class MacPanels
             hud.SourceInitialized += (s, e) =>
             {
                 var h = new System.Windows.Interop.WindowInteropHelper(hud).Handle;
-                W32.SetWindowLong(h, -20, W32.GetWindowLong(h, -20) | 0x00000080 | 0x08000000 | 0x00000020);
+                W32.SetWindowLong(h, W32.GWL_EXSTYLE, W32.GetWindowLong(h, W32.GWL_EXSTYLE) | W32.WS_EX_TOOLWINDOW | W32.WS_EX_NOACTIVATE | W32.WS_EX_TRANSPARENT);
             };
             RenderGuard.Watch(hud);
             var col = new StackPanel

@@ -111,7 +111,7 @@ namespace WinMorph.Live
                     p.SetValue("WallpaperStyle", "10");
                     p.SetValue("TileWallpaper", "0");
                 }
-                Native.SystemParametersInfo(0x0014, 0, posterFile, 0x01 | 0x02);
+                Native.SystemParametersInfo(Native.SPI_SETDESKWALLPAPER, 0, posterFile, Native.SPIF_UPDATEINIFILE | Native.SPIF_SENDCHANGE);
             }
             bk.Save();
             if (string.IsNullOrEmpty(spec))
@@ -284,12 +284,12 @@ namespace WinMorph.Live
                     {
                         // Stack directly above the icon view.
                         W32.SetWindowPos(src.Handle, insertAfter, org.X, org.Y, w, h,
-                            0x0010 /* SWP_NOACTIVATE */);
+                            W32.SWP_NOACTIVATE);
                     }
                     else
                     {
                         W32.SetWindowPos(src.Handle, IntPtr.Zero, org.X, org.Y, w, h,
-                            0x0010 /* SWP_NOACTIVATE */ | 0x0004 /* SWP_NOZORDER */);
+                            W32.SWP_NOACTIVATE | 0x0004 /* SWP_NOZORDER */);
                     }
 
                     hosts.Add(new Host { Src = src, Hwnd = src.Handle, View = pausable, Mon = mons[i], Rect = r });
@@ -372,8 +372,8 @@ namespace WinMorph.Live
                 W32.EnumWindows(delegate(IntPtr h, IntPtr l)
                 {
                     if (!W32.IsWindowVisible(h) || W32.IsIconic(h) || W32.IsCloaked(h)) return true;
-                    int ex = W32.GetWindowLong(h, -20 /* GWL_EXSTYLE */);
-                    if ((ex & 0x80 /* WS_EX_TOOLWINDOW */) != 0) return true;
+                    int ex = W32.GetWindowLong(h, W32.GWL_EXSTYLE);
+                    if ((ex & W32.WS_EX_TOOLWINDOW) != 0) return true;
 
                     string cls = W32.ClassOf(h);
                     // Desktop and taskbar windows never count as covering.
@@ -415,7 +415,7 @@ namespace WinMorph.Live
             {
                 var sb = new System.Text.StringBuilder(1024);
                 Native.SystemParametersInfo(0x0073, (uint)sb.Capacity, sb, 0);
-                Native.SystemParametersInfo(0x0014, 0, sb.ToString(), 0x01 | 0x02);
+                Native.SystemParametersInfo(Native.SPI_SETDESKWALLPAPER, 0, sb.ToString(), Native.SPIF_UPDATEINIFILE | Native.SPIF_SENDCHANGE);
             }
             catch { }
         }
