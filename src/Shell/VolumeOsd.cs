@@ -27,8 +27,7 @@ internal static class VolumeOsd
         if (!pop) { if (w is { IsVisible: true } && theme == t) update!(level, muted); return; }
         // macOS edits the volume popup in place (its own slider) — no OSD and no border.
         if (t.Id == "macos") { MacPanels.VolumeHud(); return; }
-        // 网吧风 vol 按钮自己有临时 popup 滑块（onVol） — 浮窗会盖它
-        // 那个 popup, 所以宿主音量变化只需要那个 popup 自己更新, 这里直接跳过.
+        // The volume flyout has its own slider that follows the level; an OSD would cover it, so skip while it is open.
         if (Flyout.IsOpen("vol")) return;
         if (w == null || theme != t) Build(t);
         update!(level, muted);

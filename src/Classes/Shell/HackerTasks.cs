@@ -14,7 +14,7 @@ using WinMorph.Core;
 namespace WinMorph.Shell
 {
     /// <summary>
-    /// ‚task-manager☝: die prozesse als flutende liste mit balken. Kill,
+    /// ‚task-manager‘: die prozesse als flutende liste mit balken. Kill,
     /// wechseln, suchen, ordner öffnen. Systemkritische prozesse werden
     /// nicht beendet.
     /// </summary>

@@ -352,7 +352,7 @@ namespace WinMorph.Shell
                     case "settings": Settings(dc, body); break;
                     case "downloads":
                         {
-                            Folder(dc, new Rect(14, MenuBarHeight, 100, 80), Ui.C(0x5DB4F6), Ui.C(0x8FCFFB), 0xFF);
+                            Folder(dc, new Rect(14, 24, 100, 80), Ui.C(0x5DB4F6), Ui.C(0x8FCFFB), 0xFF);
                             var arrow = new Pen(Ui.B(0x1F7FD8, 0xE6), 7) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
                             dc.DrawLine(arrow, new Point(64, 50), new Point(64, 82));
                             dc.DrawGeometry(null, arrow, Geometry.Parse("M50,70 L64,84 L78,70"));
@@ -482,7 +482,7 @@ namespace WinMorph.Shell
                 Width = size, Height = size, Stretch = Stretch.Uniform,
                 VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
                 SnapsToDevicePixels = false,
-                Child = new Canvas { Width = MenuBarHeight, Height = MenuBarHeight },
+                Child = new Canvas { Width = 24, Height = 24 },
             };
             var cv = (Canvas)canvas.Child;
             double sw = 1.75 * weight;
